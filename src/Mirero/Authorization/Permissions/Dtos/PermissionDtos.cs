@@ -1,0 +1,34 @@
+using AutoMapper;
+
+namespace Mirero.Authorization.Permissions.Dtos
+{
+    public class FlatPermissionWithLevelDto
+    {
+        public string Name { get; set; }
+
+        public string DisplayName { get; set; }
+
+        /// <summary>
+        /// Depth in the permission tree, 0 for a root.
+        /// </summary>
+        public int Level { get; set; }
+    }
+
+    public class TreePermissionDto
+    {
+        public string Name { get; set; }
+
+        public string DisplayName { get; set; }
+
+        public List<TreePermissionDto> Children { get; set; }
+    }
+
+    internal class PermissionMapProfile : Profile
+    {
+        public PermissionMapProfile()
+        {
+            CreateMap<Abp.Authorization.Permission, FlatPermissionWithLevelDto>();
+            CreateMap<Abp.Authorization.Permission, TreePermissionDto>();
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using Abp.Dependency;
+using Abp.Domain.Repositories;
+using Abp.Domain.Uow;
+
+namespace Mirero.Saas.Authorization.Users
+{
+    /// <summary>
+    /// Finds users of the current tenant.
+    /// </summary>
+    public class UserStore : ITransientDependency
+    {
+        private readonly IRepository<User, long> _userRepository;
+
+        public UserStore(IRepository<User, long> userRepository)
+        {
+            _userRepository = userRepository;
+        }
+
+        [UnitOfWork]
+        public virtual Task<User> FindByIdAsync(string userId)
+        {
+            return _userRepository.FirstOrDefaultAsync(long.Parse(userId));
+        }
+
+        [UnitOfWork]
+        public virtual Task<User> FindByNameOrEmailAsync(string userNameOrEmailAddress)
+        {
+            return _userRepository.FirstOrDefaultAsync(u => u.UserName == userNameOrEmailAddress || u.EmailAddress == userNameOrEmailAddress);
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using Abp.Configuration;
+using Abp.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore;
+using Mirero.Saas.Authorization.Roles;
+using Mirero.Saas.Authorization.Users;
+using Mirero.Saas.MultiTenancy;
+
+namespace Mirero.Saas.EntityFrameworkCore
+{
+    public class SaasDbContext : AbpDbContext
+    {
+        public DbSet<Tenant> Tenants { get; set; }
+
+        public DbSet<User> Users { get; set; }
+
+        public DbSet<Role> Roles { get; set; }
+
+        public DbSet<UserRole> UserRoles { get; set; }
+
+        public DbSet<RolePermission> RolePermissions { get; set; }
+
+        public DbSet<Setting> Settings { get; set; }
+
+        public SaasDbContext(DbContextOptions<SaasDbContext> options)
+            : base(options)
+        {
+        }
+    }
+}
