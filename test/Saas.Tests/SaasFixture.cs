@@ -1,0 +1,155 @@
+using System.Net;
+using System.Text;
+using Abp.Dependency;
+using Abp.Domain.Repositories;
+using Abp.Domain.Uow;
+using Abp.Runtime.Session;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Mirero.Saas.Authorization.Roles;
+using Mirero.Saas.Authorization.Users;
+using Mirero.Saas.MultiTenancy;
+using Mirero.Saas.Web;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Saas.Tests
+{
+    /// <summary>
+    /// Starts the program once, on a free port, against the test database.
+    /// </summary>
+    public class SaasFixture : IAsyncLifetime
+    {
+        public const string Password = "123qwe";
+
+        private IHost _host;
+
+        public Uri BaseAddress { get; private set; }
+
+        public async Task InitializeAsync()
+        {
+            var connectionString = Environment.GetEnvironmentVariable("SAAS_TEST_DB")
+                ?? "Host=127.0.0.1;Port=5432;Database=saas_test;Username=postgres;Password=postgres";
+            _host = Program.CreateHostBuilder(new[]
+            {
+                "--urls=http://127.0.0.1:0",
+                "--ConnectionStrings:Default=" + connectionString,
+                "--Logging:LogLevel:Default=Warning"
+            }).Build();
+            await _host.StartAsync();
+            var addresses = _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>();
+            BaseAddress = new Uri(addresses.Addresses.First());
+        }
+
+        public async Task DisposeAsync()
+        {
+            await _host.StopAsync();
+            _host.Dispose();
+        }
+
+        public T Resolve<T>()
+        {
+            return IocManager.Instance.Resolve<T>();
+        }
+
+        public HttpClient NewClient()
+        {
+            return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = BaseAddress };
+        }
+
+        /// <summary>
+        /// Sends a request and answers ABP's wrapped response.
+        /// </summary>
+        public async Task<JObject> SendAsync(HttpClient client, HttpMethod method, string url, object body = null)
+        {
+            var request = new HttpRequestMessage(method, url);
+            if (body != null)
+            {
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            }
+            var response = await client.SendAsync(request);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        public async Task<HttpClient> LoginAsync(string tenancyName, string userName, string password = Password)
+        {
+            var client = NewClient();
+            var result = await SendAsync(client, HttpMethod.Post, "/api/TokenAuth/Authenticate",
+                new { tenancyName, userNameOrEmailAddress = userName, password });
+            Assert.True(result.Value<bool>("success"), result.ToString());
+            return client;
+        }
+
+        public async Task WithUnitOfWorkAsync(int? tenantId, Func<Task> action)
+        {
+            var unitOfWorkManager = Resolve<IUnitOfWorkManager>();
+            using (var uow = unitOfWorkManager.Begin())
+            {
+                using (unitOfWorkManager.Current.SetTenantId(tenantId))
+                {
+                    await action();
+                }
+                await uow.CompleteAsync();
+            }
+        }
+
+        /// <summary>
+        /// Runs an action as that user, the way the program's session would carry it.
+        /// </summary>
+        public async Task AsUserAsync(User user, Func<Task> action)
+        {
+            using (Resolve<IAbpSession>().Use(user.TenantId, user.Id))
+            {
+                await action();
+            }
+        }
+
+        public async Task<Tenant> CreateTenantAsync(string tenancyName = null, string name = null)
+        {
+            tenancyName ??= "t" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            var tenant = new Tenant { TenancyName = tenancyName, Name = name ?? tenancyName, IsActive = true, CreationTime = DateTime.Now };
+            await WithUnitOfWorkAsync(null, () => Resolve<IRepository<Tenant>>().InsertAndGetIdAsync(tenant));
+            return tenant;
+        }
+
+        /// <summary>
+        /// A user of the tenant with one new role per permission list, each granting those permissions.
+        /// </summary>
+        public async Task<User> CreateUserAsync(int? tenantId, string userChName = null, params string[][] rolesPermissions)
+        {
+            var user = new User
+            {
+                TenantId = tenantId,
+                UserName = "u" + Guid.NewGuid().ToString("N").Substring(0, 10),
+                UserChName = userChName,
+                IsActive = true,
+                CreationTime = DateTime.Now
+            };
+            user.Password = Resolve<IPasswordHasher<User>>().HashPassword(user, Password);
+            await WithUnitOfWorkAsync(tenantId, async () =>
+            {
+                await Resolve<IRepository<User, long>>().InsertAndGetIdAsync(user);
+                foreach (var permissions in rolesPermissions)
+                {
+                    var role = new Role { TenantId = tenantId, Name = "r" + Guid.NewGuid().ToString("N").Substring(0, 10) };
+                    await Resolve<IRepository<Role>>().InsertAndGetIdAsync(role);
+                    await Resolve<IRepository<UserRole, long>>().InsertAsync(new UserRole { TenantId = tenantId, UserId = user.Id, RoleId = role.Id });
+                    foreach (var permission in permissions)
+                    {
+                        await Resolve<IRepository<RolePermission, long>>().InsertAsync(new RolePermission { TenantId = tenantId, RoleId = role.Id, Name = permission });
+                    }
+                }
+            });
+            return user;
+        }
+    }
+
+    [CollectionDefinition("Saas")]
+    public class SaasCollection : ICollectionFixture<SaasFixture>
+    {
+    }
+}
