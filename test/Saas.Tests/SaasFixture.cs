@@ -98,13 +98,18 @@ namespace Saas.Tests
         }
 
         /// <summary>
-        /// Runs an action as that user, the way the program's session would carry it.
+        /// Runs an action as a request of that user would run: in the user's session and one unit of
+        /// work, completed only when the action does not throw.
         /// </summary>
         public async Task AsUserAsync(User user, Func<Task> action)
         {
             using (Resolve<IAbpSession>().Use(user.TenantId, user.Id))
             {
-                await action();
+                using (var uow = Resolve<IUnitOfWorkManager>().Begin())
+                {
+                    await action();
+                    await uow.CompleteAsync();
+                }
             }
         }
 

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Mirero.Saas.Authorization.Roles;
 using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.MultiTenancy;
+using Mirero.SaasCore.ProcessConfs;
 
 namespace Mirero.Saas.EntityFrameworkCore
 {
@@ -20,6 +21,8 @@ namespace Mirero.Saas.EntityFrameworkCore
         public DbSet<RolePermission> RolePermissions { get; set; }
 
         public DbSet<Setting> Settings { get; set; }
+
+        public DbSet<WeltenexConfigureEntity> WeltenexConfigures { get; set; }
 
         public SaasDbContext(DbContextOptions<SaasDbContext> options)
             : base(options)
