@@ -1,10 +1,12 @@
 using Abp.Configuration;
 using Abp.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
+using Mirero.Framework;
 using Mirero.Saas.Authorization.Roles;
 using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.MultiTenancy;
 using Mirero.SaasCore.ProcessConfs;
+using Saas.BillPushed.Domain;
 
 namespace Mirero.Saas.EntityFrameworkCore
 {
@@ -23,6 +25,10 @@ namespace Mirero.Saas.EntityFrameworkCore
         public DbSet<Setting> Settings { get; set; }
 
         public DbSet<WeltenexConfigureEntity> WeltenexConfigures { get; set; }
+
+        public DbSet<LinkDownBase> LinkDowns { get; set; }
+
+        public DbSet<FlowLinkForestEntity> FlowLinkForests { get; set; }
 
         public SaasDbContext(DbContextOptions<SaasDbContext> options)
             : base(options)
