@@ -1,5 +1,6 @@
 // Stand-in for Abp.EntityFrameworkCore (not served here): the DbContext base that applies ABP's data
-// filters from its unit of work at query time and fills audit fields and a missing TenantId on save.
+// filters from its unit of work at query time, fills audit fields (for the session's user) and a
+// missing TenantId (the unit of work's tenant) on save.
 using System.Linq.Expressions;
 using System.Reflection;
 using Abp.Configuration.Startup;
@@ -108,17 +109,17 @@ namespace Abp.EntityFrameworkCore
                         {
                             mayHaveTenant.TenantId = tenantId;
                         }
-                        EntityAuditingHelper.SetCreationAuditProperties(MultiTenancyConfig, entry.Entity, tenantId, userId, auditFields);
+                        EntityAuditingHelper.SetCreationAuditProperties(MultiTenancyConfig, entry.Entity, AbpSession.TenantId, userId, auditFields);
                         break;
                     case EntityState.Modified:
-                        EntityAuditingHelper.SetModificationAuditProperties(MultiTenancyConfig, entry.Entity, tenantId, userId, auditFields);
+                        EntityAuditingHelper.SetModificationAuditProperties(MultiTenancyConfig, entry.Entity, AbpSession.TenantId, userId, auditFields);
                         break;
                     case EntityState.Deleted:
                         if (entry.Entity is ISoftDelete softDelete)
                         {
                             entry.State = EntityState.Modified;
                             softDelete.IsDeleted = true;
-                            EntityAuditingHelper.SetDeletionAuditProperties(MultiTenancyConfig, entry.Entity, tenantId, userId, auditFields);
+                            EntityAuditingHelper.SetDeletionAuditProperties(MultiTenancyConfig, entry.Entity, AbpSession.TenantId, userId, auditFields);
                         }
                         break;
                 }

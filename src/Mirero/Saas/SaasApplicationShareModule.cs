@@ -2,6 +2,7 @@ using Abp.Authorization;
 using Abp.AutoMapper;
 using Abp.Configuration;
 using Abp.Configuration.Startup;
+using Abp.Dapper.Repositories;
 using Abp.Dependency;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore;
@@ -40,7 +41,8 @@ namespace Mirero.Saas
             var options = new DbContextOptionsBuilder<SaasDbContext>().UseNpgsql(Configuration.DefaultNameOrConnectionString).Options;
             IocManager.IocContainer.Register(
                 Component.For<AbpDbContext>().UsingFactoryMethod(() => new SaasDbContext(options)).LifestyleTransient(),
-                Component.For<IPasswordHasher<User>>().ImplementedBy<PasswordHasher<User>>().LifestyleTransient());
+                Component.For<IPasswordHasher<User>>().ImplementedBy<PasswordHasher<User>>().LifestyleTransient(),
+                Component.For(typeof(IDapperRepository<,>)).ImplementedBy(typeof(DapperRepositoryBase<,>)).LifestyleTransient());
             EfCoreRepositoryRegistrar.RegisterForDbContext(typeof(SaasDbContext), IocManager);
         }
 

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Mirero.Framework;
 using Mirero.Saas.Authorization.Roles;
 using Mirero.Saas.Authorization.Users;
+using Mirero.Saas.ClientUserActivity;
 using Mirero.Saas.MultiTenancy;
 using Mirero.SaasCore.ProcessConfs;
 using Saas.BillPushed.Domain;
@@ -29,6 +30,8 @@ namespace Mirero.Saas.EntityFrameworkCore
         public DbSet<LinkDownBase> LinkDowns { get; set; }
 
         public DbSet<FlowLinkForestEntity> FlowLinkForests { get; set; }
+
+        public DbSet<UserClientActivityRecord> UserClientActivityRecords { get; set; }
 
         public SaasDbContext(DbContextOptions<SaasDbContext> options)
             : base(options)

@@ -23,6 +23,24 @@ namespace Mirero.Saas.Authorization.Users
         }
 
         [UnitOfWork]
+        public virtual User FindById(string userId)
+        {
+            return _userRepository.FirstOrDefault(long.Parse(userId));
+        }
+
+        [UnitOfWork]
+        public virtual Task<User> FindByNameAsync(string userName)
+        {
+            return _userRepository.FirstOrDefaultAsync(u => u.UserName == userName);
+        }
+
+        [UnitOfWork]
+        public virtual Task<User> FindByUserChNameAsync(string userChName)
+        {
+            return _userRepository.FirstOrDefaultAsync(u => u.UserChName == userChName);
+        }
+
+        [UnitOfWork]
         public virtual Task<User> FindByNameOrEmailAsync(string userNameOrEmailAddress)
         {
             return _userRepository.FirstOrDefaultAsync(u => u.UserName == userNameOrEmailAddress || u.EmailAddress == userNameOrEmailAddress);
