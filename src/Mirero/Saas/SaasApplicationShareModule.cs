@@ -9,6 +9,7 @@ using Abp.EntityFrameworkCore;
 using Abp.EntityFrameworkCore.Repositories;
 using Abp.EntityFrameworkCore.Uow;
 using Abp.Modules;
+using Abp.Notifications;
 using Castle.MicroKernel.Registration;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -21,7 +22,7 @@ namespace Mirero.Saas
 {
     /// <summary>
     /// Brings in AutoMapper and the PostgreSQL persistence, turns multi-tenancy on and registers the
-    /// setting provider, the setting store and the permission checker.
+    /// setting provider, the setting and notification stores and the permission checker.
     /// </summary>
     [DependsOn(typeof(AbpAutoMapperModule))]
     public class SaasApplicationShareModule : AbpModule
@@ -34,6 +35,7 @@ namespace Mirero.Saas
             Configuration.ReplaceService<IUnitOfWork, EfCoreUnitOfWork>(DependencyLifeStyle.Transient);
             Configuration.ReplaceService<ISettingStore, SettingStore>(DependencyLifeStyle.Transient);
             Configuration.ReplaceService<IPermissionChecker, PermissionChecker>(DependencyLifeStyle.Transient);
+            Configuration.ReplaceService<INotificationStore, NotificationStore>(DependencyLifeStyle.Transient);
         }
 
         public override void Initialize()

@@ -1,5 +1,6 @@
 using Abp.Configuration;
 using Abp.EntityFrameworkCore;
+using Abp.Notifications;
 using Microsoft.EntityFrameworkCore;
 using Mirero.Framework;
 using Mirero.Saas.Authorization.Roles;
@@ -32,6 +33,10 @@ namespace Mirero.Saas.EntityFrameworkCore
         public DbSet<FlowLinkForestEntity> FlowLinkForests { get; set; }
 
         public DbSet<UserClientActivityRecord> UserClientActivityRecords { get; set; }
+
+        public DbSet<UserNotificationInfo> UserNotifications { get; set; }
+
+        public DbSet<TenantNotificationInfo> TenantNotifications { get; set; }
 
         public SaasDbContext(DbContextOptions<SaasDbContext> options)
             : base(options)

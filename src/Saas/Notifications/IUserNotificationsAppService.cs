@@ -1,0 +1,8 @@
+using Abp.Application.Services;
+
+namespace Saas.Notifications
+{
+    public interface IUserNotificationsAppService : IApplicationService
+    {
+    }
+}
