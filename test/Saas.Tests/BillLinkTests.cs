@@ -108,26 +108,15 @@ namespace Saas.Tests
         }
 
         [Fact]
-        public async Task Child_tree_forest_and_parent_tree_carry_each_bills_type()
+        public async Task Child_tree_forest_and_parent_tree_carry_each_bills_type_and_stop_at_a_cycle()
         {
-            await InsertForestAsync();
+            await InsertForestAsync((Payment, "D", Receipt, "A"));
             var child = await CallAsync(s => s.GetBillChildTreeAsync("A" + _run, Receipt));
             var forest = await CallAsync(s => s.GetBillForestAsync("B" + _run, Invoice));
             var parents = await CallAsync(s => s.GetBillParentTreeAsync("B" + _run, Invoice));
 
             Assert.Equal("A:102(B:103(D:104),C:103)", Shape(child));
             Assert.Equal(new[] { "R1:101(A:102(B:103(D:104),C:103))", "R2:101(A:102(B:103(D:104),C:103))" }, forest.Select(Shape).OrderBy(s => s));
-            Assert.Equal(new[] { "R1:101(A:102(B:103))", "R2:101(A:102(B:103))" }, parents.Select(Shape).OrderBy(s => s));
-        }
-
-        [Fact]
-        public async Task A_cycle_in_the_links_does_not_loop()
-        {
-            await InsertForestAsync((Payment, "D", Receipt, "A"));
-            var child = await CallAsync(s => s.GetBillChildTreeAsync("A" + _run, Receipt));
-            var parents = await CallAsync(s => s.GetBillParentTreeAsync("B" + _run, Invoice));
-
-            Assert.Equal("A:102(B:103(D:104),C:103)", Shape(child));
             Assert.Equal(new[] { "R1:101(A:102(B:103))", "R2:101(A:102(B:103))" }, parents.Select(Shape).OrderBy(s => s));
         }
     }

@@ -11,8 +11,7 @@ namespace Saas.Tests
     [Collection("Saas")]
     public class MgConfigureTests
     {
-        private const string Select = "Pages.Administration.MgConfigure.Select";
-        private const string Update = "Pages.Administration.MgConfigure.Update";
+        private const string Select = "Pages.Administration.MgConfigure.Select", Update = "Pages.Administration.MgConfigure.Update";
         private readonly SaasFixture _fixture;
 
         public MgConfigureTests(SaasFixture fixture)

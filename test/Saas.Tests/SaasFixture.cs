@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using Abp.Dependency;
@@ -9,6 +10,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Mirero.Saas.Authorization.Roles;
 using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.MultiTenancy;
@@ -19,9 +21,7 @@ using Xunit;
 
 namespace Saas.Tests
 {
-    /// <summary>
-    /// Starts the program once, on a free port, against the test database.
-    /// </summary>
+    /// <summary>Starts the program once, on a free port, against the test database.</summary>
     public class SaasFixture : IAsyncLifetime
     {
         public const string Password = "123qwe";
@@ -29,6 +29,9 @@ namespace Saas.Tests
         private IHost _host;
 
         public Uri BaseAddress { get; private set; }
+
+        /// <summary>What the program logs, as the outside services' stand-ins report through it.</summary>
+        public LogCapture Log { get; } = new LogCapture();
 
         public async Task InitializeAsync()
         {
@@ -38,8 +41,9 @@ namespace Saas.Tests
             {
                 "--urls=http://127.0.0.1:0",
                 "--ConnectionStrings:Default=" + connectionString,
-                "--Logging:LogLevel:Default=Warning"
-            }).Build();
+                "--Logging:LogLevel:Default=Warning",
+                "--Logging:LogLevel:Saas.Weixin=Information"
+            }).ConfigureLogging(logging => logging.AddProvider(Log)).Build();
             await _host.StartAsync();
             var addresses = _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>();
             BaseAddress = new Uri(addresses.Addresses.First());
@@ -61,9 +65,6 @@ namespace Saas.Tests
             return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = BaseAddress };
         }
 
-        /// <summary>
-        /// Sends a request and answers ABP's wrapped response.
-        /// </summary>
         public async Task<JObject> SendAsync(HttpClient client, HttpMethod method, string url, object body = null)
         {
             var request = new HttpRequestMessage(method, url);
@@ -97,10 +98,7 @@ namespace Saas.Tests
             }
         }
 
-        /// <summary>
-        /// Runs an action as a request of that user would run: in the user's session and one unit of
-        /// work, completed only when the action does not throw.
-        /// </summary>
+        /// <summary>Runs an action as a request of that user: in its session and one unit of work.</summary>
         public async Task AsUserAsync(User user, Func<Task> action)
         {
             using (Resolve<IAbpSession>().Use(user.TenantId, user.Id))
@@ -121,9 +119,7 @@ namespace Saas.Tests
             return tenant;
         }
 
-        /// <summary>
-        /// A user of the tenant with one new role per permission list, each granting those permissions.
-        /// </summary>
+        /// <summary>A user of the tenant with one new role per permission list.</summary>
         public async Task<User> CreateUserAsync(int? tenantId, string userChName = null, params string[][] rolesPermissions)
         {
             var user = new User
@@ -150,6 +146,23 @@ namespace Saas.Tests
                 }
             });
             return user;
+        }
+    }
+
+    public class LogCapture : ILoggerProvider, ILogger
+    {
+        public ConcurrentQueue<string> Lines { get; } = new ConcurrentQueue<string>();
+
+        public ILogger CreateLogger(string categoryName) => this;
+
+        public IDisposable BeginScope<TState>(TState state) => null;
+
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => Lines.Enqueue(formatter(state, exception));
+
+        public void Dispose()
+        {
         }
     }
 

@@ -3,6 +3,8 @@ using Abp.EntityFrameworkCore;
 using Abp.Notifications;
 using Microsoft.EntityFrameworkCore;
 using Mirero.Framework;
+using Mirero.Framework.WeixinBindDatas;
+using Mirero.Framework.WeixinTicketDatas;
 using Mirero.Saas.Authorization.Roles;
 using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.ClientUserActivity;
@@ -37,6 +39,10 @@ namespace Mirero.Saas.EntityFrameworkCore
         public DbSet<UserNotificationInfo> UserNotifications { get; set; }
 
         public DbSet<TenantNotificationInfo> TenantNotifications { get; set; }
+
+        public DbSet<WeixinTicketData> WeixinTicketDatas { get; set; }
+
+        public DbSet<WeixinBindData> WeixinBindDatas { get; set; }
 
         public SaasDbContext(DbContextOptions<SaasDbContext> options)
             : base(options)

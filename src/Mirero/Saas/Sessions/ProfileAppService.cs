@@ -387,7 +387,7 @@ namespace Mirero.Saas.Sessions
                 throw new UserFriendlyException("用户未登录");
             }
 
-            var sceneStr = JsonHelper.SerializeObject(new { tenant_id = AbpSession.TenantId, user_id = AbpSession.UserId });
+            var sceneStr = JsonHelper.SerializeObject(new { TenantId = AbpSession.TenantId, UserId = AbpSession.UserId });
             var qrTicket = await _iWXAuthService.CreateQrCode(
                 30*60,
                 "", true);

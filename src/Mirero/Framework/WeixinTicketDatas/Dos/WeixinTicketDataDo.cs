@@ -1,0 +1,6 @@
+namespace Mirero.Framework.WeixinTicketDatas.Dos
+{
+    public class WeixinTicketDataDo : WeixinTicketData
+    {
+    }
+}
