@@ -1,5 +1,6 @@
 // Stand-in for Abp.EntityFrameworkCore (not served here): the repository over the current unit of
 // work's DbContext, and its registration for every DbSet of a context.
+using System.Linq.Expressions;
 using Abp.Dependency;
 using Abp.Domain.Entities;
 using Abp.Domain.Repositories;
@@ -37,6 +38,11 @@ namespace Abp.EntityFrameworkCore.Repositories
         public override IQueryable<TEntity> GetAll()
         {
             return Table;
+        }
+
+        public override IQueryable<TEntity> GetAllIncluding(params Expression<Func<TEntity, object>>[] propertySelectors)
+        {
+            return propertySelectors.Aggregate(GetAll(), (query, selector) => query.Include(selector));
         }
 
         public override Task<IQueryable<TEntity>> GetAllAsync()

@@ -10,6 +10,7 @@ using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.ClientUserActivity;
 using Mirero.Saas.MultiTenancy;
 using Mirero.SaasCore.ProcessConfs;
+using Mirero.SaasCore.Share.WeltenexDbTables;
 using Saas.BillPushed.Domain;
 
 namespace Mirero.Saas.EntityFrameworkCore
@@ -43,6 +44,10 @@ namespace Mirero.Saas.EntityFrameworkCore
         public DbSet<WeixinTicketData> WeixinTicketDatas { get; set; }
 
         public DbSet<WeixinBindData> WeixinBindDatas { get; set; }
+
+        public DbSet<WeltenexDbTableDo> WeltenexDbTables { get; set; }
+
+        public DbSet<WeltenexDbTableColumnDo> WeltenexDbTableColumns { get; set; }
 
         public SaasDbContext(DbContextOptions<SaasDbContext> options)
             : base(options)
