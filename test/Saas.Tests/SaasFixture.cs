@@ -5,8 +5,6 @@ using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.Runtime.Session;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,10 +19,13 @@ using Xunit;
 
 namespace Saas.Tests
 {
-    /// <summary>Starts the program once, on a free port, against the test database.</summary>
+    /// <summary>Starts the program once against the test database.</summary>
     public class SaasFixture : IAsyncLifetime
     {
         public const string Password = "123qwe";
+
+        /// <summary>Where the program listens in tests; scripts/test.sh points the object store's callback here.</summary>
+        public const string Url = "http://127.0.0.1:21031";
 
         private IHost _host;
 
@@ -39,14 +40,14 @@ namespace Saas.Tests
                 ?? "Host=127.0.0.1;Port=5432;Database=saas_test;Username=postgres;Password=postgres";
             _host = Program.CreateHostBuilder(new[]
             {
-                "--urls=http://127.0.0.1:0",
+                "--urls=" + Url,
+                "--TenantFile:Endpoint=http://127.0.0.1:21032",
                 "--ConnectionStrings:Default=" + connectionString,
                 "--Logging:LogLevel:Default=Warning",
                 "--Logging:LogLevel:Saas.Weixin=Information"
             }).ConfigureLogging(logging => logging.AddProvider(Log)).Build();
             await _host.StartAsync();
-            var addresses = _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>();
-            BaseAddress = new Uri(addresses.Addresses.First());
+            BaseAddress = new Uri(Url);
         }
 
         public async Task DisposeAsync()

@@ -2,6 +2,7 @@ using Abp.Configuration;
 using Abp.EntityFrameworkCore;
 using Abp.Notifications;
 using Microsoft.EntityFrameworkCore;
+using Mirero.BillFiles;
 using Mirero.Framework;
 using Mirero.Framework.WeixinBindDatas;
 using Mirero.Framework.WeixinTicketDatas;
@@ -48,6 +49,8 @@ namespace Mirero.Saas.EntityFrameworkCore
         public DbSet<WeltenexDbTableDo> WeltenexDbTables { get; set; }
 
         public DbSet<WeltenexDbTableColumnDo> WeltenexDbTableColumns { get; set; }
+
+        public DbSet<BillRelationFileEntity> BillRelationFiles { get; set; }
 
         public SaasDbContext(DbContextOptions<SaasDbContext> options)
             : base(options)

@@ -1,0 +1,12 @@
+using Abp.Application.Services;
+
+namespace Framework.BillFiles
+{
+    public interface IRelationFileAppService : IApplicationService
+    {
+    }
+
+    public interface IProxyFileAppService : IApplicationService
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Saas.Application.Dtos
+{
+    public class ListKeyDto<T>
+    {
+        public List<T> Ids { get; set; }
+    }
+}
