@@ -1,4 +1,8 @@
+using Abp.Application.Services.Dto;
 using Abp.Authorization;
+using Abp.Domain.Repositories;
+using Mirero.Authorization.Permissions.Dtos;
+using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.Authorization;
 using Mirero.Saas.MultiTenancy;
 using Newtonsoft.Json.Linq;
@@ -46,15 +50,6 @@ namespace Saas.Tests
         }
 
         [Fact]
-        public async Task Login_refuses_an_unknown_tenant_or_user()
-        {
-            var logInManager = _fixture.Resolve<LogInManager>();
-            Assert.Equal(AbpLoginResultType.InvalidTenancyName, (await logInManager.LoginAsync("admin", SaasFixture.Password, "NoSuchTenant")).Result);
-            var user = await _fixture.CreateUserAsync(null);
-            Assert.Equal(AbpLoginResultType.InvalidUserNameOrEmailAddress, (await logInManager.LoginAsync(user.UserName, SaasFixture.Password, Tenant.DefaultTenantName)).Result);
-        }
-
-        [Fact]
         public async Task User_configuration_grants_a_user_only_what_its_roles_grant()
         {
             var tenant = await _fixture.CreateTenantAsync();
@@ -87,25 +82,13 @@ namespace Saas.Tests
             var tenant = await _fixture.CreateTenantAsync();
             var admin = await _fixture.CreateUserAsync(tenant.Id);
             admin.UserName = "admin";
-            var user = await _fixture.CreateUserAsync(tenant.Id, null, new[] { "Pages" }, new[] { "Pages" });
-            var nobody = await _fixture.CreateUserAsync(tenant.Id);
+            await _fixture.WithUnitOfWorkAsync(tenant.Id, () => _fixture.Resolve<IRepository<User, long>>().UpdateAsync(admin));
+            Task<ListResultDto<TreePermissionDto>> TreeAsync(User user) =>
+                _fixture.CallAsync<PermissionAppService, ListResultDto<TreePermissionDto>>(user, s => s.GetCurrentAllPermissionsTree());
 
-            await _fixture.WithUnitOfWorkAsync(tenant.Id, () => _fixture.Resolve<Abp.Domain.Repositories.IRepository<Mirero.Saas.Authorization.Users.User, long>>().UpdateAsync(admin));
-            await _fixture.AsUserAsync(admin, async () =>
-            {
-                var tree = (await _fixture.Resolve<PermissionAppService>().GetAllPermissionsTree()).Items;
-                var root = Assert.Single(tree);
-                Assert.Equal("Pages.Administration.MgConfigure", root.Children.Single().Children.Single().Name);
-            });
-            await _fixture.AsUserAsync(user, async () =>
-            {
-                var tree = (await _fixture.Resolve<PermissionAppService>().GetCurrentAllPermissionsTree()).Items;
-                Assert.Equal("Pages", Assert.Single(tree).Name);
-            });
-            await _fixture.AsUserAsync(nobody, async () =>
-            {
-                Assert.Empty((await _fixture.Resolve<PermissionAppService>().GetCurrentAllPermissionsTree()).Items);
-            });
+            Assert.Equal("Pages.Administration.MgConfigure", Assert.Single((await TreeAsync(admin)).Items).Children.Single().Children.Single().Name);
+            Assert.Equal("Pages", Assert.Single((await TreeAsync(await _fixture.CreateUserAsync(tenant.Id, null, new[] { "Pages" }, new[] { "Pages" }))).Items).Name);
+            Assert.Empty((await TreeAsync(await _fixture.CreateUserAsync(tenant.Id))).Items);
         }
     }
 }

@@ -22,7 +22,6 @@ namespace Saas.Tests
             return fails ? response["error"]["message"] : response["result"];
         }
 
-        /// <summary>Posts the bytes through the proxy as the signature says, and answers the key.</summary>
         private async Task<string> PostAsync(HttpClient client, JToken signature, string text)
         {
             var form = new MultipartFormDataContent { { new StringContent(signature.Value<string>("key")), "Key" }, { new StringContent(signature.Value<string>("authorization")), "Authorization" } };
@@ -33,7 +32,7 @@ namespace Saas.Tests
         }
 
         [Fact]
-        public async Task A_bill_file_goes_through_the_proxy_into_the_store_and_is_listed_moved_fetched_and_deleted()
+        public async Task A_bill_file_goes_through_the_proxy_into_the_store_and_is_listed_moved_fetched_by_every_route_and_deleted()
         {
             var tenant = await _fixture.CreateTenantAsync();
             var user = await _fixture.CreateUserAsync(tenant.Id);
@@ -60,22 +59,15 @@ namespace Saas.Tests
             Assert.Equal("bill file", await client.GetStringAsync((string)await CallAsync(client, "GetDownUrl?fileId=" + id)));
             Assert.Equal("bill file", await client.GetStringAsync("/OssProxyClient/" + key));
             Assert.Equal("other file", await client.GetStringAsync("/OssProxyClient/" + other));
+            foreach (var hostKey in new[] { "Host/Finance/Payment/" + id, "Host/Other/" + id })
+            {
+                await PostAsync(client, JObject.FromObject(new { key = hostKey, authorization = "", url = "/OssProxyClient" }), hostKey);
+                Assert.Equal(hostKey, await client.GetStringAsync("/OssProxyClient/" + hostKey));
+            }
             Assert.Equal("当前文件夹不为空，请删除文件夹内文件！", await CallAsync(client, "BatchDelete", new { ids = new[] { folder.Value<long>("id") } }, true));
             await _fixture.SendAsync(client, HttpMethod.Delete, Files + "Delete?id=" + id);
             await CallAsync(client, "BatchDelete", new { ids = new[] { folder.Value<long>("id") } });
             Assert.Equal(2, (await CallAsync(client, "GetTenantUsableSize")).Value<long>("count"));
-        }
-
-        [Fact]
-        public async Task Host_files_come_back_through_the_host_routes()
-        {
-            var client = await _fixture.LoginAsync(null, (await _fixture.CreateUserAsync(null)).UserName);
-            var bill = await PostAsync(client, (await CallAsync(client, "UpLoadBillFile", new { billName = "Payment", billId = "P1", fileName = "p.txt" }))["signature"], "host bill");
-            var other = await PostAsync(client, (await CallAsync(client, "FileUpLoad", new { fileName = "h.txt" }))["signature"], "host other");
-
-            Assert.StartsWith("Host/Finance/Payment/", bill);
-            Assert.Equal("host bill", await client.GetStringAsync("/OssProxyClient/" + bill));
-            Assert.Equal("host other", await client.GetStringAsync("/OssProxyClient/" + other));
         }
     }
 }

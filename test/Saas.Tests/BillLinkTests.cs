@@ -5,6 +5,7 @@ using Mirero.Framework;
 using Mirero.Framework.BillPushed;
 using Mirero.Framework.BillPushed.Dto;
 using Mirero.Framework.BillsForest.Dto;
+using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.BillsForest.Share;
 using Saas.BillPushed.Domain;
 using Xunit;
@@ -23,9 +24,6 @@ namespace Saas.Tests
             _fixture = fixture;
         }
 
-        /// <summary>
-        /// Orders R1 and R2 both lead to receipt A, which leads to invoices B and C; B leads to payment D.
-        /// </summary>
         private async Task InsertForestAsync(params (string, string, string, string)[] extra)
         {
             var links = new[] { (Order, "R1", Receipt, "A"), (Order, "R2", Receipt, "A"), (Receipt, "A", Invoice, "B"), (Receipt, "A", Invoice, "C"), (Invoice, "B", Payment, "D") }.Concat(extra);
@@ -45,66 +43,47 @@ namespace Saas.Tests
             return tree.BillId.Replace(_run, "") + ":" + tree.BillType + children;
         }
 
-        private async Task<T> CallAsync<T>(Func<IFlowLinkForestAppService, Task<T>> call)
-        {
-            var result = default(T);
-            var admin = await _fixture.CreateUserAsync(null, null, new[] { "Pages" });
-            await _fixture.AsUserAsync(admin, async () => result = await call(_fixture.Resolve<IFlowLinkForestAppService>()));
-            return result;
-        }
+        private Task<T> CallAsync<T>(Func<IFlowLinkForestAppService, Task<T>> call) => _fixture.CallAsync(new User(), call);
 
         [Fact]
         public async Task Lower_and_upper_reaches_gather_the_links_of_every_named_kind()
         {
-            var source = Random.Shared.NextInt64(1, long.MaxValue);
+            var id = Random.Shared.NextInt64(1, long.MaxValue);
             var repository = _fixture.Resolve<IRepository<LinkDownBase, long>>();
             await _fixture.WithUnitOfWorkAsync(null, async () =>
             {
-                await repository.InsertAsync(new LinkDownBase { SourceType = 101, SourceId = source, TargetType = 102, TargetId = source });
-                await repository.InsertAsync(new LinkDownBase { SourceType = 101, SourceId = source, TargetType = 103, TargetId = source });
-                await repository.InsertAsync(new LinkDownBase { SourceType = 102, SourceId = source, TargetType = 103, TargetId = source });
+                foreach (var (source, target) in new[] { (101, 102), (101, 103), (102, 103) })
+                {
+                    await repository.InsertAsync(new LinkDownBase { SourceType = source, SourceId = id, TargetType = target, TargetId = id });
+                }
             });
             var user = await _fixture.CreateUserAsync(null, null, new[] { "Pages" });
-            IMgUpperAndLower service = null;
-            await _fixture.AsUserAsync(user, async () =>
-            {
-                service = _fixture.Resolve<IMgUpperAndLower>();
-                var lower = await service.GetLowerReachesAsync(new EditQueryPageRequestUpperAndLowerDto { SourceName = Order, SourceId = source, TargetNames = new() { Receipt, Invoice } });
-                Assert.Equal(new[] { 102, 103 }, lower.Select(l => l.TargetType));
-                var upper = await service.GetUpperReachesAsync(new EditQueryPageRequestUpperAndLowerDto { TargetName = Invoice, TargetId = source, SourceNames = new() { Order, Receipt } });
-                Assert.Equal(new[] { 101, 102 }, upper.Select(l => l.SourceType));
-            });
-            var unknown = await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.AsUserAsync(user, () => service.GetLowerReachesAsync(new EditQueryPageRequestUpperAndLowerDto { SourceName = Order, TargetNames = new() { "Nope" } })));
-            Assert.Equal("请检查下游单据基础信息!", unknown.Message);
-            await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.AsUserAsync(user, () => service.GetUpperReachesAsync(new EditQueryPageRequestUpperAndLowerDto { TargetName = "Nope", SourceNames = new() { Order } })));
-            var withoutPages = await _fixture.CreateUserAsync(null);
-            var refused = await Assert.ThrowsAnyAsync<Exception>(() => _fixture.AsUserAsync(withoutPages, () => _fixture.Resolve<IMgUpperAndLower>().GetLowerReachesAsync(new EditQueryPageRequestUpperAndLowerDto { SourceName = Order, TargetNames = new() })));
+            Task<List<T>> AsAsync<T>(User caller, Func<IMgUpperAndLower, Task<List<T>>> call) => _fixture.CallAsync(caller, call);
+            var lower = new EditQueryPageRequestUpperAndLowerDto { SourceName = Order, SourceId = id, TargetNames = new() { Receipt, Invoice } };
+            var upper = new EditQueryPageRequestUpperAndLowerDto { TargetName = Invoice, TargetId = id, SourceNames = new() { Order, Receipt } };
+
+            Assert.Equal(new[] { 102, 103 }, (await AsAsync(user, s => s.GetLowerReachesAsync(lower))).Select(l => l.TargetType));
+            Assert.Equal(new[] { 101, 102 }, (await AsAsync(user, s => s.GetUpperReachesAsync(upper))).Select(l => l.SourceType));
+            lower.TargetNames.Add("Nope");
+            Assert.Equal("请检查下游单据基础信息!", (await Assert.ThrowsAsync<UserFriendlyException>(() => AsAsync(user, s => s.GetLowerReachesAsync(lower)))).Message);
+            upper.TargetName = "Nope";
+            await Assert.ThrowsAsync<UserFriendlyException>(() => AsAsync(user, s => s.GetUpperReachesAsync(upper)));
+            var refused = await Assert.ThrowsAnyAsync<Exception>(() => AsAsync(new User(), s => s.GetUpperReachesAsync(upper)));
             Assert.IsType<AbpAuthorizationException>(refused.GetBaseException());
         }
 
         [Fact]
-        public async Task GetAllPaged_gives_a_sorted_page_and_the_total()
+        public async Task Paging_and_the_direct_links_of_a_bill()
         {
             await InsertForestAsync();
-            var page = await CallAsync(s => s.GetAllPagedAsync(new FlowLinkForestPagedSortingResultRequestDto { PageNumber = 0, ItemsPerPage = 3, SortingProperty = "Id", Ascending = false }));
+            var page = await CallAsync(s => s.GetAllPagedAsync(new FlowLinkForestPagedSortingResultRequestDto { ItemsPerPage = 3, SortingProperty = "Id" }));
+            string Ids(IEnumerable<LinkNode> nodes) => string.Join(",", nodes.Select(n => n.BillId.Replace(_run, "")).OrderBy(i => i));
 
-            var total = 0;
-            await _fixture.WithUnitOfWorkAsync(null, async () => total = await _fixture.Resolve<IRepository<FlowLinkForestEntity, long>>().CountAsync());
-            Assert.Equal(total, page.TotalCount);
+            Assert.Equal(await _fixture.CallAsync<IRepository<FlowLinkForestEntity, long>, int>(new User(), r => r.CountAsync()), page.TotalCount);
             Assert.Equal(new[] { "D", "C", "B" }, page.Items.Select(i => i.TargetBillId.Replace(_run, "")));
-        }
-
-        [Fact]
-        public async Task Next_prev_and_about_target_give_the_direct_links()
-        {
-            await InsertForestAsync();
-            var next = await CallAsync(s => s.GetBillLinkNextAsync("A" + _run, Receipt));
-            var prev = await CallAsync(s => s.GetBillLinkPrevAsync("A" + _run, Receipt));
-            var about = await CallAsync(s => s.GetBillAboutTargetAsync("B" + _run, Invoice));
-
-            Assert.Equal(new[] { "B", "C" }, next.Select(n => n.BillId.Replace(_run, "")).OrderBy(i => i));
-            Assert.Equal(new[] { "R1", "R2" }, prev.Select(n => n.BillId.Replace(_run, "")).OrderBy(i => i));
-            Assert.Equal(new[] { "A:False", "D:True" }, about.Select(n => n.BillId.Replace(_run, "") + ":" + n.IsNext).OrderBy(i => i));
+            Assert.Equal("B,C", Ids(await CallAsync(s => s.GetBillLinkNextAsync("A" + _run, Receipt))));
+            Assert.Equal("R1,R2", Ids(await CallAsync(s => s.GetBillLinkPrevAsync("A" + _run, Receipt))));
+            Assert.Equal(new[] { "A:False", "D:True" }, (await CallAsync(s => s.GetBillAboutTargetAsync("B" + _run, Invoice))).Select(n => n.BillId.Replace(_run, "") + ":" + n.IsNext).OrderBy(i => i));
         }
 
         [Fact]

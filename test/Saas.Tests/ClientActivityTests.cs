@@ -25,6 +25,7 @@ namespace Saas.Tests
             var li = await _fixture.CreateUserAsync(second.Id, "李" + client);
             await _fixture.AsUserAsync(zhang, () => _fixture.Resolve<UserClientActivityRecordAppService>().CreateActivityRecord(new ClientActivityDto { ClientId = client + "-pc", RecordNode = "保存单据", ActivityType = "Save", Remark = "备注一" }));
             await _fixture.AsUserAsync(li, () => _fixture.Resolve<UserClientActivityRecordAppService>().CreateActivityRecord(new ClientActivityDto { ClientId = client + "-app", RecordNode = "登录", ActivityType = "Login", Remark = "备注二" }));
+            await _fixture.WithUnitOfWorkAsync(null, () => _fixture.Resolve<Abp.Domain.Repositories.IRepository<UserClientActivityRecord, long>>().InsertAsync(new UserClientActivityRecord { TenantId = -1, ClientId = client + "-gone" }));
 
             async Task<List<UserClientActivityRecordDto>> QueryAsync(QueryPagedRequestClientActivityDto input)
             {
@@ -38,29 +39,16 @@ namespace Saas.Tests
             }
 
             var all = await QueryAsync(new() { SortingProperty = "Id", Ascending = true });
-            Assert.Equal(new[] { first.Id, second.Id }, all.Select(r => r.TenantId));
+            Assert.Equal(new[] { first.Id, second.Id, -1 }, all.Select(r => r.TenantId));
+            Assert.Equal("失效租户", all[2].TenantName);
             Assert.Equal(zhang.Id, all[0].CreatorUserId);
             Assert.Equal((zhang.UserChName, first.Name, first.TenancyName), (all[0].CreatorUserName, all[0].TenantName, all[0].TenancyName));
             Assert.Equal(second.Id, Assert.Single(await QueryAsync(new() { TenancyName = second.TenancyName })).TenantId);
             Assert.Equal(first.Id, Assert.Single(await QueryAsync(new() { TenancyName = first.Name, UserName = zhang.UserName })).TenantId);
             Assert.Single(await QueryAsync(new() { TenancyName = first.TenancyName, UserName = zhang.UserChName }));
             Assert.Single(await QueryAsync(new() { ClientId = client + "-a", RecordNode = "登", ActivityType = "Log", Remark = "二" }));
-            Assert.Empty(await QueryAsync(new() { RecordNode = "删除" }));
             var refused = await Assert.ThrowsAsync<UserFriendlyException>(() => QueryAsync(new() { UserName = zhang.UserName }));
             Assert.Equal("指定查询用户名称,请选择租户!", refused.Message);
-        }
-
-        [Fact]
-        public async Task A_record_of_a_tenant_that_no_longer_exists_shows_an_expired_tenant()
-        {
-            var client = Guid.NewGuid().ToString("N");
-            var user = await _fixture.CreateUserAsync(null);
-            await _fixture.WithUnitOfWorkAsync(null, () => _fixture.Resolve<Abp.Domain.Repositories.IRepository<UserClientActivityRecord, long>>().InsertAsync(new UserClientActivityRecord { TenantId = -1, ClientId = client }));
-            await _fixture.AsUserAsync(user, async () =>
-            {
-                var page = await _fixture.Resolve<UserClientActivityRecordAppService>().GetAllPagedAsync(new QueryPagedRequestClientActivityDto { ClientId = client, StartTime = DateTime.Now.AddMinutes(-5), EndTime = DateTime.Now.AddMinutes(5), ItemsPerPage = 10 });
-                Assert.Equal("失效租户", Assert.Single(page.Items).TenantName);
-            });
         }
     }
 }

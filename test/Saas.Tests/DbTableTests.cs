@@ -18,15 +18,10 @@ namespace Saas.Tests
             _fixture = fixture;
         }
 
-        private async Task<T> CallAsync<T>(Func<WeltenexDbTableAppService, Task<T>> call)
-        {
-            var result = default(T);
-            await _fixture.AsUserAsync(new User(), async () => result = await call(_fixture.Resolve<WeltenexDbTableAppService>()));
-            return result;
-        }
+        private Task<T> CallAsync<T>(Func<WeltenexDbTableAppService, Task<T>> call) => _fixture.CallAsync(new User(), call);
 
         [Fact]
-        public async Task Registered_tables_are_created_updated_listed_and_deleted()
+        public async Task Registered_tables_are_created_updated_listed_and_deleted_and_real_columns_read()
         {
             var name = "T" + Guid.NewGuid().ToString("N");
             var created = await CallAsync(s => s.CreateAsync(new WeltenexDbTableDto { TableName = name + "a", Columns = new() { new() { ColumnName = "A" } } }));
@@ -39,40 +34,24 @@ namespace Saas.Tests
             Assert.Equal("B", (await CallAsync(s => s.GetTableStructure(name + "a"))).Single().ColumnName);
             Assert.True(await CallAsync(s => s.DeleteAsync(created.Id)));
             await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync(s => s.Get(created.Id)));
-        }
-
-        [Fact]
-        public async Task GetColumns_reads_the_catalog()
-        {
-            var columns = await CallAsync(s => s.GetColumns("Users"));
-            Assert.Contains(columns, c => c.ColumnName == "UserChName" && c.DataType == "text");
+            Assert.Contains(await CallAsync(s => s.GetColumns("Users")), c => c.ColumnName == "UserChName" && c.DataType == "text");
         }
 
         [Fact]
         public async Task AllUpdateRedundantData_refreshes_the_copies_in_that_tenants_rows_only()
         {
             var tenant = await _fixture.CreateTenantAsync();
-            var other = await _fixture.CreateTenantAsync();
-            var user = await _fixture.CreateUserAsync(tenant.Id, "旧名");
+            var user = await _fixture.CreateUserAsync(tenant.Id, "新名");
             var records = _fixture.Resolve<IRepository<UserClientActivityRecord, long>>();
             var mine = new UserClientActivityRecord { TenantId = tenant.Id, CreatorUserId = user.Id, CreatorUserName = "旧名" };
-            var theirs = new UserClientActivityRecord { TenantId = other.Id, CreatorUserId = user.Id, CreatorUserName = "旧名" };
-            user.UserChName = "新名";
-            await _fixture.WithUnitOfWorkAsync(null, async () =>
-            {
-                await records.InsertAsync(mine);
-                await records.InsertAsync(theirs);
-                await _fixture.Resolve<IRepository<User, long>>().UpdateAsync(user);
-            });
+            var theirs = new UserClientActivityRecord { TenantId = tenant.Id + 1, CreatorUserId = user.Id, CreatorUserName = "旧名" };
+            await _fixture.WithUnitOfWorkAsync(null, async () => { await records.InsertAsync(mine); await records.InsertAsync(theirs); });
             await CallAsync(s => s.CreateAsync(new WeltenexDbTableDto { TableName = "UserClientActivityRecords", Columns = new() { new() { ColumnName = "CreatorUserName", RefTableName = "Users", RefColumnName = "UserChName", RefKeyColumnName = "CreatorUserId" } } }));
 
-            await CallAsync(async s => { await s.AllUpdateRedundantData(tenant.Id, (int)user.Id, "Users"); return 0; });
+            await _fixture.RunAsync<WeltenexDbTableAppService>(new User(), s => s.AllUpdateRedundantData(tenant.Id, (int)user.Id, "Users"));
 
-            await _fixture.WithUnitOfWorkAsync(null, async () =>
-            {
-                Assert.Equal("新名", (await records.GetAsync(mine.Id)).CreatorUserName);
-                Assert.Equal("旧名", (await records.GetAsync(theirs.Id)).CreatorUserName);
-            });
+            Assert.Equal("新名", (await _fixture.CallAsync<IRepository<UserClientActivityRecord, long>, UserClientActivityRecord>(new User(), r => r.GetAsync(mine.Id))).CreatorUserName);
+            Assert.Equal("旧名", (await _fixture.CallAsync<IRepository<UserClientActivityRecord, long>, UserClientActivityRecord>(new User(), r => r.GetAsync(theirs.Id))).CreatorUserName);
         }
     }
 }

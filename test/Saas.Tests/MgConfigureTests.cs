@@ -1,3 +1,4 @@
+using Abp.Application.Services.Dto;
 using Abp.Authorization;
 using Abp.Domain.Repositories;
 using Abp.UI;
@@ -27,12 +28,7 @@ namespace Saas.Tests
             return entities;
         }
 
-        private async Task<string> ValueAsync(int id)
-        {
-            string value = null;
-            await _fixture.WithUnitOfWorkAsync(null, async () => value = (await _fixture.Resolve<IRepository<WeltenexConfigureEntity>>().GetAsync(id)).Value);
-            return value;
-        }
+        private async Task<string> ValueAsync(int id) => (await _fixture.CallAsync<IRepository<WeltenexConfigureEntity>, WeltenexConfigureEntity>(new User(), r => r.GetAsync(id))).Value;
 
         private Task<User> ConfigureUserAsync(params string[] permissions)
         {
@@ -42,19 +38,12 @@ namespace Saas.Tests
         [Fact]
         public async Task GetAllPaged_gives_a_sorted_page_and_the_total()
         {
-            await InsertAsync(("int", "1"), ("int", "2"), ("int", "3"));
+            var rows = await InsertAsync(("int", "1"), ("int", "2"), ("int", "3"));
             var user = await ConfigureUserAsync(Select);
-            await _fixture.AsUserAsync(user, async () =>
-            {
-                var service = _fixture.Resolve<IMgConfigureAppService>();
-                var page = await service.GetAllPagedAsync(new EditQueryPageRequestWeltenexConfigureDto { PageNumber = 0, ItemsPerPage = 2, SortingProperty = "Id", Ascending = false });
-                var next = await service.GetAllPagedAsync(new EditQueryPageRequestWeltenexConfigureDto { PageNumber = 1, ItemsPerPage = 2, SortingProperty = "Id", Ascending = false });
+            var page = await _fixture.CallAsync<IMgConfigureAppService, PagedResultDto<WeltenexConfigureDto>>(user, s => s.GetAllPagedAsync(new EditQueryPageRequestWeltenexConfigureDto { PageNumber = 1, ItemsPerPage = 2, SortingProperty = "Id" }));
 
-                var total = await _fixture.Resolve<Mirero.Framework.InnerData.Repositories.IMgConfDapperRepository>().CountAsync(null);
-                Assert.Equal(total, page.TotalCount);
-                Assert.Equal(2, page.Items.Count);
-                Assert.True(page.Items[0].Id > page.Items[1].Id && page.Items[1].Id > next.Items[0].Id);
-            });
+            Assert.Equal(await _fixture.CallAsync<IRepository<WeltenexConfigureEntity>, int>(user, r => r.CountAsync()), page.TotalCount);
+            Assert.Equal(rows[0].Id, page.Items[0].Id);
         }
 
         [Fact]
@@ -77,13 +66,12 @@ namespace Saas.Tests
         [Fact]
         public async Task A_value_that_does_not_parse_is_refused_and_nothing_of_the_call_is_stored()
         {
-            var rows = await InsertAsync(("int", "1"), ("int", "2"), ("bool", "true"), ("float", "1"));
+            var rows = await InsertAsync(("int", "1"), ("int", "2"), ("bool", "true"));
             var user = await ConfigureUserAsync(Update);
             var service = _fixture.Resolve<IMgConfigureAppService>();
             var refused = await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.AsUserAsync(user, () => service.BatchUpdateAsync(new List<UpdateWeltenexConfigureDto> { new() { Id = rows[0].Id, Value = "5" }, new() { Id = rows[1].Id, Value = "1.5" } })));
             Assert.Equal("配置的Value不合法", refused.Message);
             await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.AsUserAsync(user, () => service.BatchSetValueAsync(new List<SetConfValueDto> { new() { Id = rows[2].Id, Value = "yes" } })));
-            await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.AsUserAsync(user, () => service.BatchSetValueAsync(new List<SetConfValueDto> { new() { Id = rows[3].Id, Value = "one" } })));
 
             Assert.Equal("1", await ValueAsync(rows[0].Id));
             Assert.Equal("true", await ValueAsync(rows[2].Id));

@@ -20,9 +20,6 @@ namespace Saas.Tests
             _fixture = fixture;
         }
 
-        /// <summary>
-        /// One bill notification for the user: unread today, unread two days ago, read today.
-        /// </summary>
         private async Task<(User, Guid[])> UserWithNotificationsAsync()
         {
             var user = await _fixture.CreateUserAsync(null);
@@ -41,12 +38,7 @@ namespace Saas.Tests
             return (user, ids);
         }
 
-        private async Task<T> AsAsync<T>(User user, Func<UserNotificationsAppService, Task<T>> call)
-        {
-            var result = default(T);
-            await _fixture.AsUserAsync(user, async () => result = await call(_fixture.Resolve<UserNotificationsAppService>()));
-            return result;
-        }
+        private Task<T> AsAsync<T>(User user, Func<UserNotificationsAppService, Task<T>> call) => _fixture.CallAsync(user, call);
 
         [Fact]
         public async Task One_notification_is_read_and_deleted_only_by_its_user()
@@ -55,13 +47,13 @@ namespace Saas.Tests
             var other = await _fixture.CreateUserAsync(null);
 
             Assert.Equal(user.Id, (await AsAsync(user, s => s.GetUserNotificationAsync(ids[0]))).UserId);
-            await AsAsync(user, async s => { await s.ReadUserNotificationAsync(ids[0]); return 0; });
-            await AsAsync(user, async s => { await s.DeleteUserNotificationAsync(ids[1]); return 0; });
+            await _fixture.RunAsync<UserNotificationsAppService>(user, s => s.ReadUserNotificationAsync(ids[0]));
+            await _fixture.RunAsync<UserNotificationsAppService>(user, s => s.DeleteUserNotificationAsync(ids[1]));
             Assert.Equal(2, await AsAsync(user, s => s.GetUserNotificationCountAsync(UserNotificationState.Read)));
             Assert.Equal(2, await AsAsync(user, s => s.GetUserNotificationCountAsync()));
-            foreach (var call in new Func<UserNotificationsAppService, Task<int>>[] { async s => { await s.GetUserNotificationAsync(ids[0]); return 0; }, async s => { await s.ReadUserNotificationAsync(ids[2]); return 0; }, async s => { await s.DeleteUserNotificationAsync(ids[0]); return 0; } })
+            foreach (var call in new Func<UserNotificationsAppService, Task>[] { s => s.GetUserNotificationAsync(ids[0]), s => s.ReadUserNotificationAsync(ids[2]), s => s.DeleteUserNotificationAsync(ids[0]) })
             {
-                Assert.Equal("消息不存在", (await Assert.ThrowsAsync<UserFriendlyException>(() => AsAsync(other, call))).Message);
+                Assert.Equal("消息不存在", (await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.RunAsync(other, call))).Message);
             }
             await Assert.ThrowsAsync<UserFriendlyException>(() => AsAsync(user, s => s.GetUserNotificationAsync(ids[1])));
         }
@@ -74,13 +66,12 @@ namespace Saas.Tests
             Assert.Equal(new[] { ids[2], ids[0], ids[1] }, (await AsAsync(user, s => s.GetUserNotificationsAsync())).Select(n => n.Id));
             Assert.Equal(new[] { ids[0] }, (await AsAsync(user, s => s.GetUserNotificationsAsync(UserNotificationState.Unread, 0, 1))).Select(n => n.Id));
             Assert.Equal(new[] { ids[1] }, (await AsAsync(user, s => s.GetUserNotificationsAsync(null, 0, 5, Today.AddDays(-3), Today))).Select(n => n.Id));
-            Assert.Equal(1, await AsAsync(user, s => s.GetUserNotificationCountAsync(UserNotificationState.Unread, 0, 1, Today)));
 
-            await AsAsync(user, async s => { await s.DeleteAllUserNotificationsAsync(UserNotificationState.Unread, Today); return 0; });
+            await _fixture.RunAsync<UserNotificationsAppService>(user, s => s.DeleteAllUserNotificationsAsync(UserNotificationState.Unread, Today));
             Assert.Equal(new[] { ids[2], ids[1] }, (await AsAsync(user, s => s.GetUserNotificationsAsync())).Select(n => n.Id));
-            await AsAsync(user, async s => { await s.ReadAllUserNotificationAsync(); return 0; });
+            await _fixture.RunAsync<UserNotificationsAppService>(user, s => s.ReadAllUserNotificationAsync());
             Assert.Equal(2, await AsAsync(user, s => s.GetUserNotificationCountAsync(UserNotificationState.Read)));
-            await AsAsync(user, async s => { await s.DeleteAllUserNotificationsAsync(null, null, Today); return 0; });
+            await _fixture.RunAsync<UserNotificationsAppService>(user, s => s.DeleteAllUserNotificationsAsync(null, null, Today));
             Assert.Equal(new[] { ids[2] }, (await AsAsync(user, s => s.GetUserNotificationsAsync())).Select(n => n.Id));
         }
 

@@ -38,8 +38,9 @@ namespace Saas.Tests
         {
             var tenant = await _fixture.CreateTenantAsync();
             var trialEnd = new DateTime(2027, 1, 31);
-            var trialTenant = new Tenant { TenancyName = "trial" + tenant.TenancyName, Name = "试用", IsActive = true, CreationTime = DateTime.Now, IsInTrialPeriod = true, SubscriptionEndUtc = trialEnd };
-            await _fixture.WithUnitOfWorkAsync(null, () => _fixture.Resolve<Abp.Domain.Repositories.IRepository<Tenant>>().InsertAndGetIdAsync(trialTenant));
+            var trialTenant = await _fixture.CreateTenantAsync();
+            (trialTenant.IsInTrialPeriod, trialTenant.SubscriptionEndUtc) = (true, trialEnd);
+            await _fixture.WithUnitOfWorkAsync(null, () => _fixture.Resolve<Abp.Domain.Repositories.IRepository<Tenant>>().UpdateAsync(trialTenant));
             var user = await _fixture.CreateUserAsync(tenant.Id);
             var trialUser = await _fixture.CreateUserAsync(trialTenant.Id);
             var hostUser = await _fixture.CreateUserAsync(null);

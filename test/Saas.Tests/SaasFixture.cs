@@ -19,62 +19,39 @@ using Xunit;
 
 namespace Saas.Tests
 {
-    /// <summary>Starts the program once against the test database.</summary>
     public class SaasFixture : IAsyncLifetime
     {
         public const string Password = "123qwe";
 
-        /// <summary>Where the program listens in tests; scripts/test.sh points the object store's callback here.</summary>
         public const string Url = "http://127.0.0.1:21031";
 
         private IHost _host;
 
-        public Uri BaseAddress { get; private set; }
-
-        /// <summary>What the program logs, as the outside services' stand-ins report through it.</summary>
         public LogCapture Log { get; } = new LogCapture();
 
         public async Task InitializeAsync()
         {
-            var connectionString = Environment.GetEnvironmentVariable("SAAS_TEST_DB")
-                ?? "Host=127.0.0.1;Port=5432;Database=saas_test;Username=postgres;Password=postgres";
             _host = Program.CreateHostBuilder(new[]
             {
                 "--urls=" + Url,
                 "--TenantFile:Endpoint=http://127.0.0.1:21032",
-                "--ConnectionStrings:Default=" + connectionString,
+                "--ConnectionStrings:Default=Host=127.0.0.1;Port=5432;Database=saas_test;Username=postgres;Password=postgres",
                 "--Logging:LogLevel:Default=Warning",
                 "--Logging:LogLevel:Saas.Weixin=Information"
             }).ConfigureLogging(logging => logging.AddProvider(Log)).Build();
             await _host.StartAsync();
-            BaseAddress = new Uri(Url);
         }
 
-        public async Task DisposeAsync()
-        {
-            await _host.StopAsync();
-            _host.Dispose();
-        }
+        public Task DisposeAsync() => _host.StopAsync();
 
-        public T Resolve<T>()
-        {
-            return IocManager.Instance.Resolve<T>();
-        }
+        public T Resolve<T>() => IocManager.Instance.Resolve<T>();
 
-        public HttpClient NewClient()
-        {
-            return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = BaseAddress };
-        }
+        public HttpClient NewClient() => new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Url) };
 
         public async Task<JObject> SendAsync(HttpClient client, HttpMethod method, string url, object body = null)
         {
-            var request = new HttpRequestMessage(method, url);
-            if (body != null)
-            {
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            }
-            var response = await client.SendAsync(request);
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
+            var content = body == null ? null : new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            return JObject.Parse(await (await client.SendAsync(new HttpRequestMessage(method, url) { Content = content })).Content.ReadAsStringAsync());
         }
 
         public async Task<HttpClient> LoginAsync(string tenancyName, string userName, string password = Password)
@@ -99,7 +76,6 @@ namespace Saas.Tests
             }
         }
 
-        /// <summary>Runs an action as a request of that user: in its session and one unit of work.</summary>
         public async Task AsUserAsync(User user, Func<Task> action)
         {
             using (Resolve<IAbpSession>().Use(user.TenantId, user.Id))
@@ -112,6 +88,15 @@ namespace Saas.Tests
             }
         }
 
+        public async Task<T> CallAsync<TService, T>(User user, Func<TService, Task<T>> call)
+        {
+            var result = default(T);
+            await AsUserAsync(user, async () => result = await call(Resolve<TService>()));
+            return result;
+        }
+
+        public Task RunAsync<TService>(User user, Func<TService, Task> call) => AsUserAsync(user, () => call(Resolve<TService>()));
+
         public async Task<Tenant> CreateTenantAsync(string tenancyName = null, string name = null)
         {
             tenancyName ??= "t" + Guid.NewGuid().ToString("N").Substring(0, 10);
@@ -120,17 +105,9 @@ namespace Saas.Tests
             return tenant;
         }
 
-        /// <summary>A user of the tenant with one new role per permission list.</summary>
         public async Task<User> CreateUserAsync(int? tenantId, string userChName = null, params string[][] rolesPermissions)
         {
-            var user = new User
-            {
-                TenantId = tenantId,
-                UserName = "u" + Guid.NewGuid().ToString("N").Substring(0, 10),
-                UserChName = userChName,
-                IsActive = true,
-                CreationTime = DateTime.Now
-            };
+            var user = new User { TenantId = tenantId, UserName = "u" + Guid.NewGuid().ToString("N").Substring(0, 10), UserChName = userChName, IsActive = true, CreationTime = DateTime.Now };
             user.Password = Resolve<IPasswordHasher<User>>().HashPassword(user, Password);
             await WithUnitOfWorkAsync(tenantId, async () =>
             {

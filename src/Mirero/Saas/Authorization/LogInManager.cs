@@ -1,7 +1,9 @@
+using System.Linq.Expressions;
 using System.Security.Claims;
 using System.Transactions;
 using Abp.Authorization;
 using Abp.Dependency;
+using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
 using Abp.Runtime.Security;
 using Microsoft.AspNetCore.Identity;
@@ -14,20 +16,20 @@ namespace Mirero.Saas.Authorization
     {
         private readonly IUnitOfWorkManager _unitOfWorkManager;
         private readonly TenantManager _tenantManager;
-        private readonly UserStore _userStore;
+        private readonly IRepository<User, long> _userRepository;
         private readonly UserManager _userManager;
         private readonly IPasswordHasher<User> _passwordHasher;
 
         public LogInManager(
             IUnitOfWorkManager unitOfWorkManager,
             TenantManager tenantManager,
-            UserStore userStore,
+            IRepository<User, long> userRepository,
             UserManager userManager,
             IPasswordHasher<User> passwordHasher)
         {
             _unitOfWorkManager = unitOfWorkManager;
             _tenantManager = tenantManager;
-            _userStore = userStore;
+            _userRepository = userRepository;
             _userManager = userManager;
             _passwordHasher = passwordHasher;
         }
@@ -37,7 +39,21 @@ namespace Mirero.Saas.Authorization
         /// unit of work of its own, so that a failed attempt is counted even when the caller then fails.
         /// </summary>
         [UnitOfWork(TransactionScopeOption.RequiresNew)]
-        public virtual async Task<AbpLoginResult<Tenant, User>> LoginAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName = null, bool shouldLockout = true)
+        public virtual Task<AbpLoginResult<Tenant, User>> LoginAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName = null, bool shouldLockout = true)
+        {
+            return LoginAsync(u => u.UserName == userNameOrEmailAddress || u.EmailAddress == userNameOrEmailAddress, plainPassword, tenancyName, shouldLockout);
+        }
+
+        /// <summary>
+        /// The same, for a user named by user name, e-mail address or phone number.
+        /// </summary>
+        [UnitOfWork(TransactionScopeOption.RequiresNew)]
+        public virtual Task<AbpLoginResult<Tenant, User>> MgLoginAsync(string userNameOrEmailOrPhone, string plainPassword, string tenancyName = null, bool shouldLockout = true)
+        {
+            return LoginAsync(u => u.UserName == userNameOrEmailOrPhone || u.EmailAddress == userNameOrEmailOrPhone || u.PhoneNumber == userNameOrEmailOrPhone, plainPassword, tenancyName, shouldLockout);
+        }
+
+        private async Task<AbpLoginResult<Tenant, User>> LoginAsync(Expression<Func<User, bool>> userPredicate, string plainPassword, string tenancyName, bool shouldLockout)
         {
             Tenant tenant = null;
             if (!string.IsNullOrWhiteSpace(tenancyName))
@@ -55,7 +71,7 @@ namespace Mirero.Saas.Authorization
 
             using (_unitOfWorkManager.Current.SetTenantId(tenant?.Id))
             {
-                var user = await _userStore.FindByNameOrEmailAsync(userNameOrEmailAddress);
+                var user = await _userRepository.FirstOrDefaultAsync(userPredicate);
                 if (user == null)
                 {
                     return new AbpLoginResult<Tenant, User>(AbpLoginResultType.InvalidUserNameOrEmailAddress, tenant);

@@ -11,6 +11,8 @@ using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.ClientUserActivity;
 using Mirero.Saas.MultiTenancy;
 using Mirero.SaasCore.ProcessConfs;
+using Mirero.SaasCore.SameIdentitys;
+using Mirero.UserManagerment.Users.UserNotifications;
 using Mirero.SaasCore.Share.WeltenexDbTables;
 using Saas.BillPushed.Domain;
 
@@ -51,6 +53,14 @@ namespace Mirero.Saas.EntityFrameworkCore
         public DbSet<WeltenexDbTableColumnDo> WeltenexDbTableColumns { get; set; }
 
         public DbSet<BillRelationFileEntity> BillRelationFiles { get; set; }
+
+        public DbSet<UserLogin> UserLogins { get; set; }
+
+        public DbSet<WeltenexSameIdentityDo> WeltenexSameIdentitys { get; set; }
+
+        public DbSet<WeltenexSameIdentityAccountDo> WeltenexSameIdentityAccounts { get; set; }
+
+        public DbSet<NotificationLogging> NotificationLoggings { get; set; }
 
         public SaasDbContext(DbContextOptions<SaasDbContext> options)
             : base(options)

@@ -1,4 +1,5 @@
 using Abp.AspNetCore;
+using Abp.AspNetCore.Dependency;
 using Microsoft.AspNetCore.Authentication.Cookies;
 
 namespace Mirero.Saas.Web
@@ -7,7 +8,7 @@ namespace Mirero.Saas.Web
     {
         public void ConfigureServices(IServiceCollection services)
         {
-            services.AddControllers().AddXmlSerializerFormatters();
+            services.AddControllers().AddAbpNewtonsoftJson().AddXmlSerializerFormatters();
             services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
                 .AddCookie(options =>
                 {

@@ -1,9 +1,10 @@
+using Abp.Authorization.Users;
 using Abp.Domain.Entities;
 using Abp.Domain.Entities.Auditing;
 
 namespace Mirero.Saas.Authorization.Users
 {
-    public class User : Entity<long>, IMayHaveTenant, IPassivable, IHasCreationTime
+    public class User : AbpUserBase, IMayHaveTenant, IPassivable, IHasCreationTime
     {
         public const string AdminUserName = "admin";
 
@@ -17,8 +18,6 @@ namespace Mirero.Saas.Authorization.Users
         public string UserChName { get; set; }
 
         public string EmailAddress { get; set; }
-
-        public string PhoneNumber { get; set; }
 
         /// <summary>
         /// Hash of the password.

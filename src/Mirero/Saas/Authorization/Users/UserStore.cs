@@ -39,11 +39,5 @@ namespace Mirero.Saas.Authorization.Users
         {
             return _userRepository.FirstOrDefaultAsync(u => u.UserChName == userChName);
         }
-
-        [UnitOfWork]
-        public virtual Task<User> FindByNameOrEmailAsync(string userNameOrEmailAddress)
-        {
-            return _userRepository.FirstOrDefaultAsync(u => u.UserName == userNameOrEmailAddress || u.EmailAddress == userNameOrEmailAddress);
-        }
     }
 }

@@ -193,8 +193,8 @@ namespace Mirero.UserManagement.Users.UserNotifications
                 mailMsg.Subject = title;
                 smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                 smtpClient.Credentials = new System.Net.NetworkCredential(emailAccount, emailCode);
-                smtpClient.Host = "smtp.qq.com";
-                smtpClient.Port = 25;
+                smtpClient.Host = _configuration["Smtp:Host"] ?? "smtp.qq.com";
+                smtpClient.Port = int.Parse(_configuration["Smtp:Port"] ?? "25");
                 await smtpClient.SendMailAsync(mailMsg);
                 b = true;
             }

@@ -1,0 +1,8 @@
+using Abp.Application.Services;
+
+namespace Mirero.Saas.SameIdentitys
+{
+    public interface ISameIdentityAppService : IApplicationService
+    {
+    }
+}
