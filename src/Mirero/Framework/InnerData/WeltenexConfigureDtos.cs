@@ -19,9 +19,8 @@ namespace Mirero.Framework.InnerData
         public string Value { get; set; }
     }
 
-    public class SetConfValueDto : EntityDto
+    public class SetConfValueDto : UpdateWeltenexConfigureDto
     {
-        public string Value { get; set; }
     }
 
     public class EditQueryPageRequestWeltenexConfigureDto : PagedSortingResultRequestDto

@@ -1,13 +1,10 @@
 using AutoMapper;
+using Mirero.Saas.Roles.Dto;
 
 namespace Mirero.Authorization.Permissions.Dtos
 {
-    public class FlatPermissionWithLevelDto
+    public class FlatPermissionWithLevelDto : FlatPermissionDto
     {
-        public string Name { get; set; }
-
-        public string DisplayName { get; set; }
-
         /// <summary>
         /// Depth in the permission tree, 0 for a root.
         /// </summary>

@@ -1,18 +1,11 @@
+using Saas.BillPushed.Domain;
+
 namespace Mirero.Saas.BillPushed.Domain
 {
     /// <summary>
     /// 上游关系: a push-down link seen from its target bill.
     /// </summary>
-    public class LinkUpBase
+    public class LinkUpBase : LinkDownBase
     {
-        public long Id { get; set; }
-
-        public int SourceType { get; set; }
-
-        public long SourceId { get; set; }
-
-        public int TargetType { get; set; }
-
-        public long TargetId { get; set; }
     }
 }

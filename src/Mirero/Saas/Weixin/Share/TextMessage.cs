@@ -1,24 +1,10 @@
 namespace Mirero.Saas.Weixin.Share
 {
     /// <summary>
-    /// 微信事件消息
+    /// 微信事件消息及回复
     /// </summary>
-    public class TextMessage
+    public class TextMessage : WeiXin.EventDto
     {
-        public string ToUserName { get; set; }
-
-        public string FromUserName { get; set; }
-
-        public int CreateTime { get; set; }
-
-        public string MsgType { get; set; }
-
-        public string Event { get; set; }
-
-        public string EventKey { get; set; }
-
-        public string Ticket { get; set; }
-
         /// <summary>
         /// 回复内容
         /// </summary>
