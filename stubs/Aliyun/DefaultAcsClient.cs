@@ -1,6 +1,7 @@
 // Stand-in for the Aliyun.Acs.Core SMS client (aliyun-net-sdk-core is not served and the gateway is not
-// reachable here): the client writes the phone numbers and TemplateParam of each request to the console
-// and answers a JSON body built from the request, as the gateway would answer a sent message.
+// reachable here): the client writes the phone numbers and TemplateParam of each request to the console,
+// where the message arrives here, and answers as the gateway answers a sent message: Code, Message,
+// RequestId and BizId only, no phone numbers and no template parameters.
 using System.Text;
 using Aliyun.Acs.Core.Http;
 using Aliyun.Acs.Core.Profile;
@@ -96,7 +97,7 @@ namespace Aliyun.Acs.Core
             request.QueryParameters.TryGetValue("PhoneNumbers", out var phoneNumbers);
             request.QueryParameters.TryGetValue("TemplateParam", out var templateParam);
             Console.WriteLine($"SMS {request.Action} ({_profile.RegionId}) to {phoneNumbers}: {templateParam}");
-            var body = new { Code = "OK", Message = "OK", RequestId = Guid.NewGuid().ToString(), PhoneNumbers = phoneNumbers, TemplateParam = templateParam };
+            var body = new { Code = "OK", Message = "OK", RequestId = Guid.NewGuid().ToString(), BizId = Guid.NewGuid().ToString("N") };
             return new CommonResponse { HttpResponse = new Http.HttpResponse { Content = Encoding.Default.GetBytes(JsonConvert.SerializeObject(body)) } };
         }
     }

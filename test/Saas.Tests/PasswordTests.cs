@@ -56,14 +56,15 @@ namespace Saas.Tests
             Assert.True(JObject.FromObject(await CallAsync(user, s => s.EmailSendCodeAsync(input))).Value<bool>("success"));
             input.TransmissionType = TransmissionType.phone;
             Assert.Equal(1, await _fixture.CallAsync<IRepository<NotificationLogging>, int>(user, r => r.CountAsync(l => l.UserId == user.Id)));
-            var sms = JObject.FromObject(await CallAsync(user, s => s.SMSSendCodeAsync(input)));
-            Assert.Equal(input.Phone, sms.Value<string>("PhoneNumbers"));
+            var sms = (await CallAsync(user, s => s.SMSSendCodeAsync(input))).ToString();
             Assert.Equal("该业务操作过于频繁!", (await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync(user, s => s.SMSSendCodeAsync(input)))).Message);
 
             input.Code = "000000";
             await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync(user, s => s.VerifyUserInfoAsync(input)));
             Assert.Equal(1, (await _fixture.CallAsync<UserManager, User>(user, m => m.GetUserByIdAsync(user.Id))).AccessFailedCount);
-            input.Code = JObject.Parse(sms.Value<string>("TemplateParam")).Value<string>("code");
+            input.Code = (await _fixture.CallAsync<IRepository<NotificationLogging>, NotificationLogging>(user, r => r.FirstOrDefaultAsync(l => l.UserId == user.Id && l.TransmissionType == TransmissionType.phone))).Content;
+            Assert.DoesNotContain(input.Code, sms);
+            Assert.DoesNotContain(input.Phone, sms);
             await CallAsync(user, s => s.VerifyUserInfoAsync(input));
             Assert.Equal("138******78", await CallAsync(user, s => s.GetCellPhoneFragment(input)));
             for (var i = 0; i < 6; i++)
