@@ -5,7 +5,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/services.sh
 dotnet build -v q stubs/Oss
-dotnet stubs/Oss/bin/Debug/net10.0/Oss.dll --urls http://127.0.0.1:21022 --Root "$PWD/objects" \
+secret=$(python3 -c 'import json; print(json.load(open("src/appsettings.json"))["TenantFile"]["Secret"])')
+dotnet stubs/Oss/bin/Debug/net10.0/Oss.dll --urls http://127.0.0.1:21022 --Root "$PWD/objects" --Secret "$secret" \
     --CallbackUrl http://127.0.0.1:21021/api/services/app/CallBackNotify/OssNotify >oss.log 2>&1 &
 store=$!
 trap 'kill $store' EXIT

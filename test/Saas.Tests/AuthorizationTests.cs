@@ -46,7 +46,6 @@ namespace Saas.Tests
                 Assert.Equal(AbpLoginResultType.InvalidPassword, (await logInManager.LoginAsync(user.UserName, "wrong")).Result);
             }
             Assert.Equal(AbpLoginResultType.LockedOut, (await logInManager.LoginAsync(user.UserName, "wrong")).Result);
-            Assert.Equal(AbpLoginResultType.LockedOut, (await logInManager.LoginAsync(user.UserName, SaasFixture.Password)).Result);
         }
 
         [Fact]

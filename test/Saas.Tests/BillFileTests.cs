@@ -22,13 +22,13 @@ namespace Saas.Tests
             return fails ? response["error"]["message"] : response["result"];
         }
 
-        private async Task<string> PostAsync(HttpClient client, JToken signature, string text)
+        private async Task<string> PostAsync(HttpClient client, JToken signature, string text, bool fails = false)
         {
             var form = new MultipartFormDataContent { { new StringContent(signature.Value<string>("key")), "Key" }, { new StringContent(signature.Value<string>("authorization")), "Authorization" } };
             form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(text)) { Headers = { ContentType = new MediaTypeHeaderValue("text/plain") } }, "file", "f.txt");
             var response = JObject.Parse(await (await client.PostAsync(signature.Value<string>("url"), form)).Content.ReadAsStringAsync());
-            Assert.True(response.Value<bool>("success") == (text.Length > 0), response.ToString());
-            return signature.Value<string>("key");
+            Assert.True(response.Value<bool>("success") != fails, response.ToString());
+            return signature.Value<string>("key") + "?Authorization=" + signature.Value<string>("authorization");
         }
 
         [Fact]
@@ -44,30 +44,37 @@ namespace Saas.Tests
             var folder = await CallAsync(client, "CreateDicOfBill", new { bill.billName, bill.billId, bill.path, fileName = "docs" });
             var upload = await CallAsync(client, "UpLoadBillFile", new { bill.billName, bill.billId, bill.path, fileName = "合同.txt" });
             var key = await PostAsync(client, upload["signature"], "bill file");
-            await PostAsync(client, upload["signature"], "");
+            await PostAsync(client, upload["signature"], "", true);
             var other = await PostAsync(client, (await CallAsync(client, "FileUpLoad", new { fileName = "o.txt" }))["signature"], "other file");
             Assert.Equal("CaihOss", (await CallAsync(client, "FileUpLoadTest", new { billName = "PurchaseOrder", billType = 101, fileName = "t.txt" })).Value<string>("provider"));
             await Task.Delay(500);
 
             var id = upload.Value<long>("id");
             Assert.Equal(9, (await CallAsync(client, "Get?fileId=" + id)).Value<long>("size"));
-            Assert.Equal(new[] { 4L, 19L }, new[] { (await CallAsync(client, "GetTenantUsableSize")).Value<long>("count"), (await CallAsync(client, "GetTenantUsableSize")).Value<long>("size") });
+            var usable = await CallAsync(client, "GetTenantUsableSize");
+            Assert.Equal((4L, 19L), (usable.Value<long>("count"), usable.Value<long>("size")));
             Assert.Equal(2, (await CallAsync(client, "GetAllPaged?BillName=PurchaseOrder&BillId=R1&Path=/&ItemsPerPage=10&SortingProperty=FileName&Ascending=true")).Value<int>("totalCount"));
             Assert.Equal("/docs", (await CallAsync(client, "Move", new { ids = new[] { id }, path = "/docs" }))[0].Value<string>("path"));
+            await CallAsync(client, "CreateDicOfBill", new { bill.billName, billId = "R2", bill.path, fileName = "archive" });
+            await CallAsync(client, "Move", new { ids = new[] { (await CallAsync(client, "CreateDicOfBill", new { bill.billName, billId = "R2", bill.path, fileName = "docs" })).Value<long>("id") }, path = "/archive" });
             Assert.Equal("/nope文件夹不存在!", await CallAsync(client, "Move", new { ids = new[] { id }, path = "/nope" }, true));
             Assert.Equal(new[] { "/", "/docs" }, (await CallAsync(client, "GetBillFiles?billId=R1&billName=PurchaseOrder")).Select(f => f.Value<string>("path")).OrderBy(p => p));
             Assert.Equal("bill file", await client.GetStringAsync((string)await CallAsync(client, "GetDownUrl?fileId=" + id)));
             Assert.Equal("bill file", await client.GetStringAsync("/OssProxyClient/" + key));
             Assert.Equal("other file", await client.GetStringAsync("/OssProxyClient/" + other));
-            foreach (var hostKey in new[] { "Host/Finance/Payment/" + id, "Host/Other/" + id })
+            var host = await _fixture.LoginAsync("", "admin");
+            foreach (var (action, billName) in new[] { ("UpLoadBillFile", "PurchaseInvoice"), ("FileUpLoad", "") })
             {
-                await PostAsync(client, JObject.FromObject(new { key = hostKey, authorization = "", url = "/OssProxyClient" }), hostKey);
-                Assert.Equal(hostKey, await client.GetStringAsync("/OssProxyClient/" + hostKey));
+                var link = await PostAsync(host, (await CallAsync(host, action, new { billName, fileName = "h.txt" }))["signature"], "host file");
+                await PostAsync(client, JObject.FromObject(new { key = link.Split('?')[0], authorization = "9999999999:00", url = "/OssProxyClient" }), "forged", true);
+                Assert.Equal("host file", await client.GetStringAsync("/OssProxyClient/" + link));
+                Assert.False((await client.GetAsync("/OssProxyClient/" + link.Replace("=", "=1"))).IsSuccessStatusCode);
             }
+            Assert.False((await client.GetAsync(await _fixture.CallAsync<Saas.Tenants.File.IBillRelationFiles, string>(user, f => f.DownUrlAsync(id, DateTime.Now.AddSeconds(-1))))).IsSuccessStatusCode);
             Assert.Equal("当前文件夹不为空，请删除文件夹内文件！", await CallAsync(client, "BatchDelete", new { ids = new[] { folder.Value<long>("id") } }, true));
             await _fixture.SendAsync(client, HttpMethod.Delete, Files + "Delete?id=" + id);
             await CallAsync(client, "BatchDelete", new { ids = new[] { folder.Value<long>("id") } });
-            Assert.Equal(2, (await CallAsync(client, "GetTenantUsableSize")).Value<long>("count"));
+            Assert.Equal(4, (await CallAsync(client, "GetTenantUsableSize")).Value<long>("count"));
         }
     }
 }

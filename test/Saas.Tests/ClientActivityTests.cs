@@ -41,8 +41,7 @@ namespace Saas.Tests
             var all = await QueryAsync(new() { SortingProperty = "Id", Ascending = true });
             Assert.Equal(new[] { first.Id, second.Id, -1 }, all.Select(r => r.TenantId));
             Assert.Equal("失效租户", all[2].TenantName);
-            Assert.Equal(zhang.Id, all[0].CreatorUserId);
-            Assert.Equal((zhang.UserChName, first.Name, first.TenancyName), (all[0].CreatorUserName, all[0].TenantName, all[0].TenancyName));
+            Assert.Equal((zhang.Id, zhang.UserChName, first.Name, first.TenancyName), (all[0].CreatorUserId, all[0].CreatorUserName, all[0].TenantName, all[0].TenancyName));
             Assert.Equal(second.Id, Assert.Single(await QueryAsync(new() { TenancyName = second.TenancyName })).TenantId);
             Assert.Equal(first.Id, Assert.Single(await QueryAsync(new() { TenancyName = first.Name, UserName = zhang.UserName })).TenantId);
             Assert.Single(await QueryAsync(new() { TenancyName = first.TenancyName, UserName = zhang.UserChName }));

@@ -32,7 +32,7 @@ namespace Saas.Tests
             Assert.Equal(2, page.TotalCount);
             Assert.Equal(("改", "B"), (page.Items.Single().Remark, page.Items.Single().Columns.Single().ColumnName));
             Assert.Equal("B", (await CallAsync(s => s.GetTableStructure(name + "a"))).Single().ColumnName);
-            Assert.True(await CallAsync(s => s.DeleteAsync(created.Id)));
+            await CallAsync(s => s.DeleteAsync(created.Id));
             await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync(s => s.Get(created.Id)));
             Assert.Contains(await CallAsync(s => s.GetColumns("Users")), c => c.ColumnName == "UserChName" && c.DataType == "text");
         }

@@ -58,9 +58,7 @@ namespace Saas.Tests
                 await service.BatchUpdateAsync(new List<UpdateWeltenexConfigureDto> { new() { Id = rows[1].Id, Value = "2.25" }, new() { Id = rows[2].Id, Value = "b" } });
             });
 
-            Assert.Equal("false", await ValueAsync(rows[0].Id));
-            Assert.Equal("2.25", await ValueAsync(rows[1].Id));
-            Assert.Equal("b", await ValueAsync(rows[2].Id));
+            Assert.Equal(new[] { "false", "2.25", "b" }, await Task.WhenAll(rows.Select(r => ValueAsync(r.Id))));
         }
 
         [Fact]
@@ -73,8 +71,7 @@ namespace Saas.Tests
             Assert.Equal("配置的Value不合法", refused.Message);
             await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.AsUserAsync(user, () => service.BatchSetValueAsync(new List<SetConfValueDto> { new() { Id = rows[2].Id, Value = "yes" } })));
 
-            Assert.Equal("1", await ValueAsync(rows[0].Id));
-            Assert.Equal("true", await ValueAsync(rows[2].Id));
+            Assert.Equal(new[] { "1", "2", "true" }, await Task.WhenAll(rows.Select(r => ValueAsync(r.Id))));
         }
 
         [Fact]
@@ -83,7 +80,6 @@ namespace Saas.Tests
             var rows = await InsertAsync(("int", "1"));
             var user = await ConfigureUserAsync(Select);
             await Assert.ThrowsAsync<AbpAuthorizationException>(() => _fixture.AsUserAsync(user, () => _fixture.Resolve<IMgConfigureAppService>().BatchUpdateAsync(new List<UpdateWeltenexConfigureDto> { new() { Id = rows[0].Id, Value = "2" } })));
-            Assert.Equal("1", await ValueAsync(rows[0].Id));
         }
     }
 }

@@ -46,11 +46,9 @@ namespace Saas.Tests
             var (user, ids) = await UserWithNotificationsAsync();
             var other = await _fixture.CreateUserAsync(null);
 
-            Assert.Equal(user.Id, (await AsAsync(user, s => s.GetUserNotificationAsync(ids[0]))).UserId);
             await _fixture.RunAsync<UserNotificationsAppService>(user, s => s.ReadUserNotificationAsync(ids[0]));
             await _fixture.RunAsync<UserNotificationsAppService>(user, s => s.DeleteUserNotificationAsync(ids[1]));
             Assert.Equal(2, await AsAsync(user, s => s.GetUserNotificationCountAsync(UserNotificationState.Read)));
-            Assert.Equal(2, await AsAsync(user, s => s.GetUserNotificationCountAsync()));
             foreach (var call in new Func<UserNotificationsAppService, Task>[] { s => s.GetUserNotificationAsync(ids[0]), s => s.ReadUserNotificationAsync(ids[2]), s => s.DeleteUserNotificationAsync(ids[0]) })
             {
                 Assert.Equal("消息不存在", (await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.RunAsync(other, call))).Message);

@@ -62,9 +62,8 @@ namespace Saas.Tests
             input.Code = "000000";
             await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync(user, s => s.VerifyUserInfoAsync(input)));
             Assert.Equal(1, (await _fixture.CallAsync<UserManager, User>(user, m => m.GetUserByIdAsync(user.Id))).AccessFailedCount);
-            input.Code = (await _fixture.CallAsync<IRepository<NotificationLogging>, NotificationLogging>(user, r => r.FirstOrDefaultAsync(l => l.UserId == user.Id && l.TransmissionType == TransmissionType.phone))).Content;
-            Assert.DoesNotContain(input.Code, sms);
-            Assert.DoesNotContain(input.Phone, sms);
+            input.Code = (await _fixture.CallAsync<IRepository<NotificationLogging>, NotificationLogging>(user, r => r.SingleAsync(l => l.UserId == user.Id && l.TransmissionType == TransmissionType.phone))).Content;
+            Assert.DoesNotMatch(input.Code + "|" + input.Phone, sms);
             await CallAsync(user, s => s.VerifyUserInfoAsync(input));
             Assert.Equal("138******78", await CallAsync(user, s => s.GetCellPhoneFragment(input)));
             for (var i = 0; i < 6; i++)

@@ -7,7 +7,6 @@ using Abp.Domain.Uow;
 using Abp.Runtime.Session;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Mirero.Saas.Authorization.Roles;
 using Mirero.Saas.Authorization.Users;

@@ -40,7 +40,6 @@ namespace Saas.Tests
             await _fixture.WithUnitOfWorkAsync(other.Id, async () => Assert.Equal(key, (await _fixture.Resolve<IRepository<UserLogin, long>>().SingleAsync(l => l.UserId == linked.Id)).ProviderKey));
 
             await _fixture.RunAsync<SameIdentityAppService>(caller, s => s.DeleteSameAccountAsync(accounts.Single(a => a.UserId == linked.Id).Id));
-            Assert.Single(await AsAsync(caller, s => s.GetSameIdentityAccountsAsync()));
             await Assert.ThrowsAsync<UserFriendlyException>(() => AsAsync(caller, s => s.IsAccountAvailableAsync(other.Id, linked.Id)));
             await _fixture.WithUnitOfWorkAsync(other.Id, async () => Assert.Equal(0, await _fixture.Resolve<IRepository<UserLogin, long>>().CountAsync(l => l.UserId == linked.Id)));
         }

@@ -64,12 +64,12 @@ namespace Saas.Tenants.File
         }
 
         /// <summary>
-        /// The expiry and a hash of it with the key.
+        /// The expiry and an HMAC of it with the key under the secret that the object store holds.
         /// </summary>
-        private static string Authorization(string key, DateTime expires)
+        private string Authorization(string key, DateTime expires)
         {
             var expiry = new DateTimeOffset(expires).ToUnixTimeSeconds();
-            return expiry + ":" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key + ":" + expiry)));
+            return expiry + ":" + Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(_options.Secret), Encoding.UTF8.GetBytes(key + ":" + expiry)));
         }
 
         public virtual Task<UpLoadSignatureDot> UpLoadAsync(UpLoadBillFileDto input)
@@ -111,7 +111,7 @@ namespace Saas.Tenants.File
         }
 
         /// <summary>
-        /// Moves the file or folder into the folder at path; a folder takes what lies in it along.
+        /// Moves the file or folder into the folder at path; a folder takes along what lies in it within its own bill.
         /// </summary>
         public virtual async Task<RelationFileDo> MoveAsync(long id, string path)
         {
@@ -120,7 +120,7 @@ namespace Saas.Tenants.File
             file.Path = path;
             if (file.IsDir)
             {
-                var inside = await _repository.GetAll().Where(f => f.Path == oldPath || f.Path.StartsWith(oldPath + "/")).ToListAsync();
+                var inside = await _repository.GetAll().Where(f => f.BillId == file.BillId && f.BillType == file.BillType && (f.Path == oldPath || f.Path.StartsWith(oldPath + "/"))).ToListAsync();
                 inside.ForEach(f => f.Path = file.FullPath() + f.Path.Substring(oldPath.Length));
             }
             return ObjectMapper.Map<RelationFileDo>(file);

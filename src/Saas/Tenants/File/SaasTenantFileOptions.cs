@@ -21,6 +21,11 @@ namespace Saas.Tenants.File
         public string Endpoint { get; set; }
 
         /// <summary>
+        /// 签名密钥, shared with the object store
+        /// </summary>
+        public string Secret { get; set; }
+
+        /// <summary>
         /// 禁止上传的扩展名，如 .exe. Get-only, so that property injection leaves the bound list alone.
         /// </summary>
         public List<string> BlockedExtensions { get; } = new List<string>();
