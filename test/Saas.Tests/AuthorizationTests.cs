@@ -86,8 +86,8 @@ namespace Saas.Tests
                 _fixture.CallAsync<PermissionAppService, ListResultDto<TreePermissionDto>>(user, s => s.GetCurrentAllPermissionsTree());
 
             Assert.Equal("Pages.Administration.MgConfigure", Assert.Single((await TreeAsync(admin)).Items).Children.Single().Children.Single().Name);
-            Assert.Equal("Pages", Assert.Single((await TreeAsync(await _fixture.CreateUserAsync(tenant.Id, null, new[] { "Pages" }, new[] { "Pages" }))).Items).Name);
-            Assert.Empty((await TreeAsync(await _fixture.CreateUserAsync(tenant.Id))).Items);
+            Assert.Equal("Pages0", Assert.Single((await TreeAsync(await _fixture.CreateUserAsync(tenant.Id, null, new[] { "Pages" }, new[] { "Pages" }))).Items.Select(p => p.Name + p.Children.Count)));
+            Assert.Single((await TreeAsync(await _fixture.CreateUserAsync(tenant.Id, null, new[] { "Pages.Administration" }))).Items);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Saas.Tests
         private async Task<JToken> CallAsync(HttpClient client, string action, object body = null, bool fails = false)
         {
             var response = await _fixture.SendAsync(client, body == null ? HttpMethod.Get : HttpMethod.Post, Files + action, body);
-            Assert.True(response.Value<bool>("success") != fails, response.ToString());
+            Assert.True(response.Value<bool>("success") != fails);
             return fails ? response["error"]["message"] : response["result"];
         }
 
@@ -27,7 +27,7 @@ namespace Saas.Tests
             var form = new MultipartFormDataContent { { new StringContent(signature.Value<string>("key")), "Key" }, { new StringContent(signature.Value<string>("authorization")), "Authorization" } };
             form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(text)) { Headers = { ContentType = new MediaTypeHeaderValue("text/plain") } }, "file", "f.txt");
             var response = JObject.Parse(await (await client.PostAsync(signature.Value<string>("url"), form)).Content.ReadAsStringAsync());
-            Assert.True(response.Value<bool>("success") != fails, response.ToString());
+            Assert.True(response.Value<bool>("success") != fails);
             return signature.Value<string>("key") + "?Authorization=" + signature.Value<string>("authorization");
         }
 

@@ -1,4 +1,5 @@
 using Abp.UI;
+using Mirero.Saas.Authorization.Users;
 using Mirero.Saas.ClientUserActivity;
 using Saas.Application.Services.Dtos;
 using Xunit;
@@ -27,14 +28,14 @@ namespace Saas.Tests
             await _fixture.AsUserAsync(li, () => _fixture.Resolve<UserClientActivityRecordAppService>().CreateActivityRecord(new ClientActivityDto { ClientId = client + "-app", RecordNode = "登录", ActivityType = "Login", Remark = "备注二" }));
             await _fixture.WithUnitOfWorkAsync(null, () => _fixture.Resolve<Abp.Domain.Repositories.IRepository<UserClientActivityRecord, long>>().InsertAsync(new UserClientActivityRecord { TenantId = -1, ClientId = client + "-gone" }));
 
-            async Task<List<UserClientActivityRecordDto>> QueryAsync(QueryPagedRequestClientActivityDto input)
+            async Task<List<UserClientActivityRecordDto>> QueryAsync(QueryPagedRequestClientActivityDto input, User caller = null)
             {
                 input.ClientId ??= client;
                 input.StartTime = DateTime.Now.AddMinutes(-5);
                 input.EndTime = DateTime.Now.AddMinutes(5);
                 input.ItemsPerPage = 10;
                 List<UserClientActivityRecordDto> items = null;
-                await _fixture.AsUserAsync(li, async () => items = (await _fixture.Resolve<UserClientActivityRecordAppService>().GetAllPagedAsync(input)).Items.ToList());
+                await _fixture.AsUserAsync(caller ?? new User(), async () => items = (await _fixture.Resolve<UserClientActivityRecordAppService>().GetAllPagedAsync(input)).Items.ToList());
                 return items;
             }
 
@@ -42,7 +43,7 @@ namespace Saas.Tests
             Assert.Equal(new[] { first.Id, second.Id, -1 }, all.Select(r => r.TenantId));
             Assert.Equal("失效租户", all[2].TenantName);
             Assert.Equal((zhang.Id, zhang.UserChName, first.Name, first.TenancyName), (all[0].CreatorUserId, all[0].CreatorUserName, all[0].TenantName, all[0].TenancyName));
-            Assert.Equal(second.Id, Assert.Single(await QueryAsync(new() { TenancyName = second.TenancyName })).TenantId);
+            Assert.Equal(second.Id, Assert.Single(await QueryAsync(new(), li)).TenantId);
             Assert.Equal(first.Id, Assert.Single(await QueryAsync(new() { TenancyName = first.Name, UserName = zhang.UserName })).TenantId);
             Assert.Single(await QueryAsync(new() { TenancyName = first.TenancyName, UserName = zhang.UserChName }));
             Assert.Single(await QueryAsync(new() { ClientId = client + "-a", RecordNode = "登", ActivityType = "Log", Remark = "二" }));

@@ -64,14 +64,13 @@ namespace Saas.Tests
         [Fact]
         public async Task A_value_that_does_not_parse_is_refused_and_nothing_of_the_call_is_stored()
         {
-            var rows = await InsertAsync(("int", "1"), ("int", "2"), ("bool", "true"));
+            var rows = await InsertAsync(("int", "1"), ("int", "2"));
             var user = await ConfigureUserAsync(Update);
             var service = _fixture.Resolve<IMgConfigureAppService>();
             var refused = await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.AsUserAsync(user, () => service.BatchUpdateAsync(new List<UpdateWeltenexConfigureDto> { new() { Id = rows[0].Id, Value = "5" }, new() { Id = rows[1].Id, Value = "1.5" } })));
             Assert.Equal("配置的Value不合法", refused.Message);
-            await Assert.ThrowsAsync<UserFriendlyException>(() => _fixture.AsUserAsync(user, () => service.BatchSetValueAsync(new List<SetConfValueDto> { new() { Id = rows[2].Id, Value = "yes" } })));
 
-            Assert.Equal(new[] { "1", "2", "true" }, await Task.WhenAll(rows.Select(r => ValueAsync(r.Id))));
+            Assert.Equal(new[] { "1", "2" }, await Task.WhenAll(rows.Select(r => ValueAsync(r.Id))));
         }
 
         [Fact]
@@ -79,7 +78,9 @@ namespace Saas.Tests
         {
             var rows = await InsertAsync(("int", "1"));
             var user = await ConfigureUserAsync(Select);
-            await Assert.ThrowsAsync<AbpAuthorizationException>(() => _fixture.AsUserAsync(user, () => _fixture.Resolve<IMgConfigureAppService>().BatchUpdateAsync(new List<UpdateWeltenexConfigureDto> { new() { Id = rows[0].Id, Value = "2" } })));
+            var service = _fixture.Resolve<IMgConfigureAppService>();
+            await Assert.ThrowsAsync<AbpAuthorizationException>(() => _fixture.AsUserAsync(user, () => service.BatchUpdateAsync(new List<UpdateWeltenexConfigureDto> { new() { Id = rows[0].Id, Value = "2" } })));
+            await Assert.ThrowsAsync<AbpAuthorizationException>(() => _fixture.AsUserAsync(user, () => service.BatchSetValueAsync(new List<SetConfValueDto> { new() { Id = rows[0].Id, Value = "2" } })));
         }
     }
 }

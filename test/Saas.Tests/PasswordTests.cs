@@ -83,7 +83,8 @@ namespace Saas.Tests
             var retrieve = new ChangeNewPassword { TenantName = input.TenantName, UserName = user.UserName, Phone = input.Phone, TransmissionType = TransmissionType.phone, Code = "111111", NewPassword = "n1", ConfirmPassword = "n1" };
 
             Assert.Equal("验证码已过期!", (await Assert.ThrowsAsync<UserFriendlyException>(() => CallAsync(user, s => s.RetrievePasswordAsync(retrieve)))).Message);
-            retrieve.Code = "222222";
+            retrieve.Code = input.Code = "222222";
+            await CallAsync(user, s => s.VerifyUserInfoAsync(input));
             await CallAsync(user, s => s.RetrievePasswordAsync(retrieve));
             await _fixture.LoginAsync(tenancyName, user.UserName, "n1");
             for (var i = 0; i < 5; i++)

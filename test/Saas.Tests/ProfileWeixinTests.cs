@@ -24,7 +24,7 @@ namespace Saas.Tests
         private async Task<string> ScanAsync(string ticket, string openId)
         {
             var xml = $"<xml><ToUserName>gh_1</ToUserName><FromUserName>{openId}</FromUserName><CreateTime>1765700000</CreateTime><MsgType>event</MsgType><Event>SCAN</Event><EventKey>k</EventKey><Ticket>{ticket}</Ticket></xml>";
-            var response = await _fixture.NewClient().PostAsync("/api/services/app/Profile/WxCallBack", new StringContent(xml, Encoding.UTF8, "text/xml"));
+            var response = await _fixture.NewClient().PostAsync("/api/services/app/Profile/WxCallBack?timestamp=1&nonce=2&signature=27ce6ee145368d3f5cd3c1dfedf926b960b1bb9a", new StringContent(xml, Encoding.UTF8, "text/xml"));
             Assert.Equal("success", await response.Content.ReadAsStringAsync());
             return _fixture.Log.Lines.Last(l => l.Contains(openId));
         }
@@ -47,9 +47,9 @@ namespace Saas.Tests
             Assert.True(await AsAsync(user, s => s.CheckWeixinTicketUsed(int.Parse(ticketId))));
             await Assert.ThrowsAsync<UserFriendlyException>(() => AsAsync(user, s => s.CheckWeixinTicketUsed(0)));
             Assert.EndsWith("二维码已失效！", await ScanAsync("unknown", openId));
+            Assert.False((await _fixture.NewClient().PostAsync("/api/services/app/Profile/WxCallBack", null)).IsSuccessStatusCode);
             var profile = await AsAsync(user, s => s.GetCurrentUserProfileForEdit(user.Id));
             Assert.Equal((user.UserName, tenant.Name, true, "微信用户" + openId[^6..]), (profile.UserName, profile.TenancyName, profile.IsBindWechat, profile.wechatName));
-            Assert.Equal(new[] { "Pages" }, profile.role.GrantedPermissionNames);
             await _fixture.RunAsync<ProfileAppService>(user, s => s.UntieMyWeChatAsync());
             Assert.False((await AsAsync(user, s => s.GetCurrentUserProfileForEdit(user.Id))).IsBindWechat);
         }

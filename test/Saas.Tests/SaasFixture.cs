@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Text;
 using Abp.Dependency;
 using Abp.Domain.Repositories;
@@ -34,9 +33,7 @@ namespace Saas.Tests
             {
                 "--urls=" + Url,
                 "--TenantFile:Endpoint=http://127.0.0.1:21032",
-                "--ConnectionStrings:Default=Host=127.0.0.1;Port=5432;Database=saas_test;Username=postgres;Password=postgres",
-                "--Logging:LogLevel:Default=Warning",
-                "--Logging:LogLevel:Saas.Weixin=Information"
+                "--ConnectionStrings:Default=Host=127.0.0.1;Port=5432;Database=saas_test;Username=postgres;Password=postgres"
             }).ConfigureLogging(logging => logging.AddProvider(Log)).Build();
             await _host.StartAsync();
         }
@@ -45,7 +42,7 @@ namespace Saas.Tests
 
         public T Resolve<T>() => IocManager.Instance.Resolve<T>();
 
-        public HttpClient NewClient() => new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Url) };
+        public HttpClient NewClient() => new HttpClient { BaseAddress = new Uri(Url) };
 
         public async Task<JObject> SendAsync(HttpClient client, HttpMethod method, string url, object body = null)
         {
@@ -58,7 +55,7 @@ namespace Saas.Tests
             var client = NewClient();
             var result = await SendAsync(client, HttpMethod.Post, "/api/TokenAuth/Authenticate",
                 new { tenancyName, userNameOrEmailAddress = userName, password });
-            Assert.True(result.Value<bool>("success"), result.ToString());
+            Assert.True(result.Value<bool>("success"));
             return client;
         }
 

@@ -73,9 +73,9 @@ namespace Framework.BillFiles
         [HttpGet("OssProxyClient/{key}")]
         public virtual async Task<FileStreamResult> GetObjectAsync(string key, [FromQuery] string Authorization)
         {
-            // The key arrives URL-encoded in one route segment. Decoding turns e.g.
-            // "Tenant%2F7%2Fdoc" into "Tenant/7/doc".
-            key = WebUtility.UrlDecode(key);
+            // The key arrives in one route segment, decoded but for its slashes. Decoding those turns
+            // e.g. "Tenant%2F7%2Fdoc" into "Tenant/7/doc".
+            key = key.Replace("%2F", "/", StringComparison.OrdinalIgnoreCase);
             try
             {
                 // Content type is always application/octet-stream. FileStreamResult disposes the

@@ -88,10 +88,11 @@ namespace Framework.BillFiles
             {
                 var arr = new List<BillRelationFileDto>();
                 // The root "/" has no folder row, so only a non-root target is looked up, by its
-                // parent path plus its last segment as the folder name.
+                // parent path plus its last segment as the folder name, in the bill of the first file.
                 if (moveDto.Path != "/")
                 {
-                    var entityMove = await _dapperRepository.FirstOrDefaultAsync(u => u.Path == moveDto.Path.ParPath() && u.FileName == moveDto.Path.PathDirName());
+                    var bill = await _dapperRepository.GetAsync(moveDto.Ids.First());
+                    var entityMove = await _dapperRepository.FirstOrDefaultAsync(u => u.Path == moveDto.Path.ParPath() && u.FileName == moveDto.Path.PathDirName() && u.BillId == bill.BillId && u.BillType == bill.BillType);
                     // A row that is a plain file at the target path is rejected the same way as a
                     // missing folder.
                     if (entityMove == null || !entityMove.IsDir)
@@ -226,10 +227,10 @@ namespace Framework.BillFiles
             var entity = await _dapperRepository.GetAsync(id);
             if (entity.IsDir)//如果是文件夹
             {
-                // A folder counts as empty only when no row has its full path as its Path; only
-                // direct children are counted, and because a non-empty folder cannot be deleted,
+                // A folder counts as empty only when no row of its bill has its full path as its Path;
+                // only direct children are counted, and because a non-empty folder cannot be deleted,
                 // deeper levels are also always empty.
-                var thisDirFiles = await _dapperRepository.CountAsync(u => u.Path == entity.FullPath());
+                var thisDirFiles = await _dapperRepository.CountAsync(u => u.Path == entity.FullPath() && u.BillId == entity.BillId && u.BillType == entity.BillType);
                 if (thisDirFiles > 0)
                 {
                     throw new UserFriendlyException("当前文件夹不为空，请删除文件夹内文件！");

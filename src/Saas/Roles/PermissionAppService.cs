@@ -91,9 +91,14 @@ namespace Saas.Roles
                .ToList();
 
             }
-            // Only entries without a Parent are passed to the mapper as top-level items.
+            // Granted entries whose Parent is not granted are passed to the mapper as top-level
+            // items, and children that are not granted are dropped from the tree.
+            var grantedNames = grantedPermissions.Select(p => p.Name).ToHashSet();
+            void Prune(List<TreePermissionDto> items) => items.ForEach(p => Prune(p.Children = p.Children.Where(c => grantedNames.Contains(c.Name)).ToList()));
+            var tree = ObjectMapper.Map<List<TreePermissionDto>>(grantedPermissions.Where(p => p.Parent == null || !grantedNames.Contains(p.Parent.Name)));
+            Prune(tree);
             return new ListResultDto<TreePermissionDto>(
-                  ObjectMapper.Map<List<TreePermissionDto>>(grantedPermissions.Where(p => p.Parent == null))
+                  tree
                 );
 
 

@@ -53,6 +53,7 @@ namespace Mirero.Framework.InnerData
         /// </summary>
         /// <param name="entities">ID+Value</param>
         /// <returns></returns>
+        [AbpAuthorize("Pages.Administration.MgConfigure.Update")]
         public virtual async Task<List<WeltenexConfigureDto>> BatchSetValueAsync(List<SetConfValueDto> entities)
         {
             List<WeltenexConfigureDto> result = new List<WeltenexConfigureDto>();

@@ -103,6 +103,10 @@ namespace Mirero.Saas.ClientUserActivity
                 {
                     predicate = predicate.And(x => x.CreatorUserId == userItem.Id);
                 }
+                else
+                {
+                    predicate = predicate.And(x => false);
+                }
             }
 
             if (!string.IsNullOrWhiteSpace(input.ClientId))
@@ -153,7 +157,7 @@ namespace Mirero.Saas.ClientUserActivity
                         var userDo = _userStore.FindById(userItems.Key.ToString());
                         foreach (var item in userItems)
                         {
-                            item.CreatorUserName = userDo.UserChName;
+                            item.CreatorUserName = userDo?.UserChName ?? item.CreatorUserName;
                             item.TenantName = tenantItem.Name;
                             item.TenancyName = tenantItem.TenancyName;
                         }
@@ -166,7 +170,7 @@ namespace Mirero.Saas.ClientUserActivity
 
         protected virtual async Task<PagedResultDto<UserClientActivityRecordDto>> GetAllPagedAsync(global::Saas.Application.Services.Dto.PagedSortingResultRequestDto input, System.Linq.Expressions.Expression<Func<UserClientActivityRecord, bool>> predicate = null)
         {
-            using (UnitOfWorkManager.Current.SetTenantId(null))
+            using (UnitOfWorkManager.Current.SetTenantId(AbpSession.TenantId))
             {
                 var count = await _dapperRepository.CountAsync(predicate);
                 var entities = await _dapperRepository.GetAllPagedAsync(predicate, 

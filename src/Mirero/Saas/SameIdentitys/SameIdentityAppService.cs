@@ -2,6 +2,7 @@ using Abp.Application.Services;
 using Abp.Authorization;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
+using Abp.IdentityFramework;
 using Abp.UI;
 using Mirero.Saas.Authorization;
 using Mirero.Saas.Authorization.Users;
@@ -62,7 +63,11 @@ namespace Mirero.Saas.SameIdentitys
             var sameIdentity = await _weltenexSameIdentityManagerment.GetSameIdentityAsync(AbpSession.TenantId.GetValueOrDefault(), AbpSession.UserId.GetValueOrDefault());
 
             // Only accounts linked to the caller's own identity can match the given id.
-            var account = sameIdentity.IdentityAccontEntities.FirstOrDefault(u => u.Id == id);
+            var account = sameIdentity?.IdentityAccontEntities.FirstOrDefault(u => u.Id == id);
+            if (account == null)
+            {
+                throw new UserFriendlyException("账户异常,请重新绑定!");
+            }
 
             // The link record is deleted first. If the user no longer exists in its tenant, only
             // the record goes and no external login is removed.
@@ -118,9 +123,9 @@ namespace Mirero.Saas.SameIdentitys
                     //重复判断
                     if (!sameIdentity.IdentityAccontEntities.Any(u => u.TenantId == tenant.Id && u.UserId == loginResult.User.Id))
                     {
-                        // The external login is added before the link record is saved. The
-                        // provider name also serves as the display name.
-                        await _userManager.AddLoginAsync(loginResult.User, new UserLoginInfo(sameIdentity.SameProvider, sameIdentity.SameProviderKey, sameIdentity.SameProvider));
+                        // The external login is added before the link record is saved, and a failure
+                        // stops the call. The provider name also serves as the display name.
+                        (await _userManager.AddLoginAsync(loginResult.User, new UserLoginInfo(sameIdentity.SameProvider, sameIdentity.SameProviderKey, sameIdentity.SameProvider))).CheckErrors(LocalizationManager);
 
                         sameIdentity.IdentityAccontEntities.Add(new WeltenexSameIdentityAccountDo()
                         {
@@ -182,7 +187,7 @@ namespace Mirero.Saas.SameIdentitys
 
             var sameIdentity = await _weltenexSameIdentityManagerment.GetSameIdentityAsync(AbpSession.TenantId.GetValueOrDefault(), AbpSession.UserId.GetValueOrDefault());
 
-            if (!sameIdentity.IdentityAccontEntities.Any(u => u.TenantId == tenantId && u.UserId == userId))
+            if (sameIdentity == null || !sameIdentity.IdentityAccontEntities.Any(u => u.TenantId == tenantId && u.UserId == userId))
             {
                 throw new UserFriendlyException("账户异常,请重新绑定!");
             }

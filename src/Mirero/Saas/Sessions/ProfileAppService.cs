@@ -4,6 +4,7 @@ using Abp.UI;
 using Abp.Web.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 using Mirero.Framework.WeixinBindDatas;
 using Mirero.Framework.WeixinBindDatas.DomainService;
 using Mirero.Framework.WeixinBindDatas.Dos;
@@ -27,6 +28,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
@@ -47,6 +49,7 @@ namespace Mirero.Saas.Sessions
         protected readonly IWeixinBindDataDapperRepository _weixinBindDataDapperRepository;
 
         public IHttpContextAccessor _httpContext { get; set; }
+        public IConfiguration _configuration { get; set; }
         public ProfileAppService(RoleManager roleManager, UserManager userManager, IWXAuthService iWXAuthService,
             IWeixinTicketDataManagerment weixinTicketDataManagerment, IWeixinBindDataManagerment weixinBindDataManagerment,
             IWeixinTicketDataDapperRepository weixinTicketDataDapperRepository, IWeixinBindDataDapperRepository weixinBindDataDapperRepository)
@@ -66,6 +69,12 @@ namespace Mirero.Saas.Sessions
         [DontWrapResult]
         public async Task WxCallBack()
         {
+            var query = _httpContext.HttpContext.Request.Query;
+            var signature = string.Concat(new[] { _configuration["Weixin:Token"], query["timestamp"].ToString(), query["nonce"].ToString() }.OrderBy(s => s, StringComparer.Ordinal));
+            if (Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(signature))).ToLowerInvariant() != query["signature"].ToString())
+            {
+                throw new UserFriendlyException("微信签名错误");
+            }
             var requestBody = await new StreamReader(_httpContext.HttpContext.Request.Body, Encoding.UTF8).ReadToEndAsync();
                     Logger.Debug("微信回调事件消息:" + requestBody);
                     await _httpContext.HttpContext.Response.WriteAsync("success");

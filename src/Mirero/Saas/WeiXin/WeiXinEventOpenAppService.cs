@@ -16,7 +16,7 @@ namespace Mirero.Saas.WeiXin
         /// </summary> 
         [ActionName("Event")]
         [HttpGet]
-        public virtual async Task EventGetAsync(string msg_signature, string timestamp, string nonce, [FromBody] XElement xml)
+        public virtual async Task EventGetAsync(string msg_signature, string timestamp, string nonce, [FromBody] XElement xml = null)
         {
             HttpContext context = _httpContext.HttpContext;
             await ResponseBodyXmlAsync(context,xml);
@@ -35,6 +35,10 @@ namespace Mirero.Saas.WeiXin
 
         protected async Task ResponseBodyXmlAsync(HttpContext context, XElement xlm)
         {
+            if (xlm == null)
+            {
+                return;
+            }
             xlm.Name = "xml";
             using (var ms = new MemoryStream())
             {

@@ -177,8 +177,8 @@ namespace Mirero.UserManagement.Users.UserNotifications
 </body>
 ";
             Boolean b = false;
-            MailMessage mailMsg = new MailMessage();
-            SmtpClient smtpClient = new SmtpClient();
+            using MailMessage mailMsg = new MailMessage();
+            using SmtpClient smtpClient = new SmtpClient();
             String emailAccount = "sender@mail.example";//发件人账号
             String emailCode = "<SMTP_AUTH_CODE>";//邮箱密钥
             try
@@ -280,7 +280,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
             }
             var user = await _userManager.FindByUserPhoneAsync(tenantId, input.Phone);
             using var tran = _unitOfWorkManager.Current.SetTenantId(tenantId);
-            if (user == null && !string.IsNullOrWhiteSpace(input.UserName))
+            if (user == null)
             {
                 throw new UserFriendlyException("用户预留手机号不匹配!");
             }
@@ -289,9 +289,9 @@ namespace Mirero.UserManagement.Users.UserNotifications
                 throw new UserFriendlyException("验证码错误次数过多，请稍后再试!");
             }
             var list = await _repository.GetAllListAsync(o => o.UserId == user.Id
-                                                && o.TenantId == (int)user.TenantId
+                                                && o.TenantId == user.TenantId.GetValueOrDefault()
                                                 && o.ContentType == ContentType.pwdVerifyCode
-                                                && o.State == CodeStatus.unverified
+                                                && o.State != CodeStatus.been_used
                                                 && o.TransmissionType == (TransmissionType)input.TransmissionType
                                                 && o.Content == input.Code);
             var logging = list?.OrderByDescending(u => u.CreationTime)
@@ -315,7 +315,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
             }
             CheckErrors(await _userManager.ChangePasswordAsync(user, input.NewPassword));
             await _userManager.ResetAccessFailedCountAsync(user);
-            logging.State = CodeStatus.been_verified;
+            logging.State = CodeStatus.been_used;
             await _unitOfWorkManager.Current.SaveChangesAsync();
             return new { success = true, message = "" };
         }
@@ -356,8 +356,8 @@ namespace Mirero.UserManagement.Users.UserNotifications
             User user = new User();
             if (input.TransmissionType ==TransmissionType.email)
             {
-                user = (User)await _notificationRepository.GetUserAsync(input.UserName, tenantId.Value, input.EmailAddress, true);
-                if (user == null && !string.IsNullOrWhiteSpace(input.UserName))
+                user = (User)await _notificationRepository.GetUserAsync(input.UserName, tenantId.GetValueOrDefault(), input.EmailAddress, true);
+                if (user == null)
                 {
                     throw new UserFriendlyException("用户不存在或用户邮箱不匹配!");
                 }
@@ -365,8 +365,8 @@ namespace Mirero.UserManagement.Users.UserNotifications
             else
             {
 
-                user = (User)await _notificationRepository.GetUserAsync(input.UserName, tenantId.Value, input.Phone, false);
-                if (user == null && !string.IsNullOrWhiteSpace(input.UserName))
+                user = (User)await _notificationRepository.GetUserAsync(input.UserName, tenantId.GetValueOrDefault(), input.Phone, false);
+                if (user == null)
                 {
                     throw new UserFriendlyException("用户预留手机号不匹配!");
                 }
@@ -410,7 +410,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
             var laterLog = _repository.GetAllList(o => o.UserId == user.Id
                                         && o.TenantId == (int)user.TenantId
                                         && o.ContentType == ContentType.pwdVerifyCode
-                                        && o.State != CodeStatus.been_verified
+                                        && o.State == CodeStatus.unverified
                                         && o.TransmissionType == (TransmissionType)input.TransmissionType
                                         && o.CreationTime > startTime
                                      && o.CreationTime < endTime).ToList();

@@ -29,7 +29,8 @@ namespace Mirero.UserManagerment.Users.UserNotifications
     public enum CodeStatus
     {
         unverified,
-        been_verified
+        been_verified,
+        been_used
     }
 
     public enum ContentType

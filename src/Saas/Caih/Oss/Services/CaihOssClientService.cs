@@ -43,7 +43,7 @@ namespace Saas.Caih.Oss.Services
 
         public virtual async Task<Stream> GetObjectAsync(string key, string authorization)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, _options.Endpoint.TrimEnd('/') + "/" + key);
+            var request = new HttpRequestMessage(HttpMethod.Get, _options.Endpoint.TrimEnd('/') + "/" + string.Join("/", key.Split('/').Select(Uri.EscapeDataString)));
             request.Headers.TryAddWithoutValidation("Authorization", authorization);
             var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             if (!response.IsSuccessStatusCode)
