@@ -56,7 +56,7 @@ namespace Mirero.Framework.BillPushed
                 {
                     throw new UserFriendlyException("请检查下游单据基础信息!");
                 }
-                List<LinkDownBase> list = await _linkDownDapperRepository.GetAllLinkDwonAsync(Upper.BillType, input.SourceId, Down.BillType);
+                List<LinkDownBase> list = await _linkDownDapperRepository.GetAllLinkDownAsync(Upper.BillType, input.SourceId, Down.BillType);
                 result.AddRange(list);
             }
 
@@ -78,9 +78,9 @@ namespace Mirero.Framework.BillPushed
                 throw new UserFriendlyException("请检查下游单据基础信息!");
             }
             var result = new List<LinkUpBase>();
-            foreach (var soureName in input.SourceNames)
+            foreach (var sourceName in input.SourceNames)
             {
-                var Upper = BillInformation.GetByBillName(soureName);
+                var Upper = BillInformation.GetByBillName(sourceName);
                 if (Upper == null)
                 {
                     throw new UserFriendlyException("请检查上游单据基础信息!");

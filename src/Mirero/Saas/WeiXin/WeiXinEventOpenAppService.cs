@@ -33,16 +33,16 @@ namespace Mirero.Saas.WeiXin
             await ResponseBodyXmlAsync(context, xml);
         }
 
-        protected async Task ResponseBodyXmlAsync(HttpContext context, XElement xlm)
+        protected async Task ResponseBodyXmlAsync(HttpContext context, XElement xml)
         {
-            if (xlm == null)
+            if (xml == null)
             {
                 return;
             }
-            xlm.Name = "xml";
+            xml.Name = "xml";
             using (var ms = new MemoryStream())
             {
-                xlm.Save(ms);
+                xml.Save(ms);
                 context.Response.ContentType = "application/xml";
                 await context.Response.Body.WriteAsync(ms.ToArray());
             }

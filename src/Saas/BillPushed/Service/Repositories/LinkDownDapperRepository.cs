@@ -11,7 +11,7 @@ namespace Saas.BillPushed.Service.Repositories
         /// <summary>
         /// The links from that source bill to bills of the target type.
         /// </summary>
-        Task<List<LinkDownBase>> GetAllLinkDwonAsync(int sourceType, long sourceId, int targetType);
+        Task<List<LinkDownBase>> GetAllLinkDownAsync(int sourceType, long sourceId, int targetType);
 
         /// <summary>
         /// The links from bills of the source type to that target bill.
@@ -26,7 +26,7 @@ namespace Saas.BillPushed.Service.Repositories
         {
         }
 
-        public virtual Task<List<LinkDownBase>> GetAllLinkDwonAsync(int sourceType, long sourceId, int targetType)
+        public virtual Task<List<LinkDownBase>> GetAllLinkDownAsync(int sourceType, long sourceId, int targetType)
         {
             return Repository.GetAll()
                 .Where(l => l.SourceType == sourceType && l.SourceId == sourceId && l.TargetType == targetType)
