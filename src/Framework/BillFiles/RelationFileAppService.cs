@@ -213,8 +213,8 @@ namespace Framework.BillFiles
             }
             // Files are matched by bill id together with bill type, because the same bill id can
             // belong to different bill kinds. All folder levels are returned, not only one path.
-            var users = await _dapperRepository.GetAllAsync(u => u.BillId == billId && u.BillType == bill.BillType);
-            return MapToEntityDtos(users.ToList());
+            var files = await _dapperRepository.GetAllAsync(u => u.BillId == billId && u.BillType == bill.BillType);
+            return MapToEntityDtos(files.ToList());
         }
 
         /// <summary>
@@ -264,10 +264,10 @@ namespace Framework.BillFiles
             // The count and the page are two separate queries, so rows changed between them can
             // make TotalCount differ from what the pages hold.
             var count = await _dapperRepository.CountAsync(predicate);
-            var users = await _dapperRepository.GetAllPagedAsync(predicate, input.PageNumber, input.ItemsPerPage, input.SortingProperty, input.Ascending);
+            var files = await _dapperRepository.GetAllPagedAsync(predicate, input.PageNumber, input.ItemsPerPage, input.SortingProperty, input.Ascending);
             var output = new PagedResultDto<BillRelationFileDto>
             {
-                Items = MapToEntityDtos(users.ToList()),
+                Items = MapToEntityDtos(files.ToList()),
                 TotalCount = count
             };
             return output;

@@ -119,8 +119,8 @@ namespace Saas.Notifications
         {  
              
             // Same ownership rule as the other single-notification calls.
-            var userNotificationAll =   _userNotificationManager.GetUserNotification(AbpSession.TenantId, notificationId);
-            if (userNotificationAll    == null || userNotificationAll.UserId != AbpSession.UserId)
+            var userNotification = _userNotificationManager.GetUserNotification(AbpSession.TenantId, notificationId);
+            if (userNotification == null || userNotification.UserId != AbpSession.UserId)
             {
                 throw new AbpException("未找到消息");
             } 
@@ -128,9 +128,9 @@ namespace Saas.Notifications
             // missing from the data keep their default values.
             var ndto = new UserBusinessBillNotificationGetListOutputDto()
             { 
-                UserNotificationId = userNotificationAll.Id,
-                CreationTime = userNotificationAll.Notification.CreationTime,
-                billNotificationData = JsonConvert.DeserializeObject<BillNotificationData>(JsonConvert.SerializeObject(userNotificationAll.Notification.Data))
+                UserNotificationId = userNotification.Id,
+                CreationTime = userNotification.Notification.CreationTime,
+                billNotificationData = JsonConvert.DeserializeObject<BillNotificationData>(JsonConvert.SerializeObject(userNotification.Notification.Data))
             };
 
             //标记消息已读

@@ -176,7 +176,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
 </table>
 </body>
 ";
-            Boolean b = false;
+            Boolean sent = false;
             using MailMessage mailMsg = new MailMessage();
             using SmtpClient smtpClient = new SmtpClient();
             String emailAccount = "sender@mail.example";//发件人账号
@@ -196,15 +196,15 @@ namespace Mirero.UserManagement.Users.UserNotifications
                 smtpClient.Host = _configuration["Smtp:Host"] ?? "smtp.qq.com";
                 smtpClient.Port = int.Parse(_configuration["Smtp:Port"] ?? "25");
                 await smtpClient.SendMailAsync(mailMsg);
-                b = true;
+                sent = true;
             }
             catch (Exception e)
             {
-                b = false;
+                sent = false;
 
             }
 
-            return b;
+            return sent;
         }
 
         /// <summary>
