@@ -123,22 +123,19 @@ namespace Mirero.Framework
         public virtual async Task<List<BillFullLinkNodeTree>> GetBillForestAsync(string billId, string billName)
         {
             var input = await _billRelationForest.GetBillForestAsync(billId, billName);
-            var output = await _billRelationForest.GetFullBillOfLinkForestAsync(input);
-            return output;
+            return await _billRelationForest.GetFullBillOfLinkForestAsync(input);
         }     
 
         public virtual async Task<BillFullLinkNodeTree> GetBillChildTreeAsync(string billId, string billName)
         {
             var input = await _billRelationForest.GetBillChildTreeAsync(billId, billName);
-            var output = await _billRelationForest.GetFullBillOfLinkNodeTreeAsync(input);
-            return output;
+            return await _billRelationForest.GetFullBillOfLinkNodeTreeAsync(input);
         }
 
         public virtual async Task<List<BillFullLinkNodeTree>> GetBillParentTreeAsync(string billId, string billName)
         {
             var input = await _billRelationForest.GetBillParentTreeAsync(billId, billName);
-            var output = await _billRelationForest.GetFullBillOfLinkForestAsync(input);
-            return output;
+            return await _billRelationForest.GetFullBillOfLinkForestAsync(input);
         }
         #endregion
     }

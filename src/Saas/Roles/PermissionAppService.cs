@@ -39,8 +39,7 @@ namespace Saas.Roles
             
             foreach (var rootPermission in rootPermissions)
             {
-                var level = 0;
-                AddPermission(rootPermission, permissions, result, level );
+                AddPermission(rootPermission, permissions, result, 0);
             }
 
             return new ListResultDto<FlatPermissionWithLevelDto>

@@ -113,12 +113,9 @@ namespace Mirero.Framework.InnerData
 
         protected virtual async Task<MgConfigureDo> CheckEntityDoAsync(MgConfigureDo entityDo)
         {
-            bool b = false;
-            int i = 0;
-            float f = 0.0f;
-            if ((entityDo.ValueType == "bool" && entityDo.TryToValue(out b))
-                || (entityDo.ValueType == "int" && entityDo.TryToValue(out i))
-                || (entityDo.ValueType == "float" && entityDo.TryToValue(out f))
+            if ((entityDo.ValueType == "bool" && entityDo.TryToValue(out bool _))
+                || (entityDo.ValueType == "int" && entityDo.TryToValue(out int _))
+                || (entityDo.ValueType == "float" && entityDo.TryToValue(out float _))
                 || (entityDo.ValueType == "Assistant")
                 || (entityDo.ValueType == "enum")
                 || (entityDo.ValueType == "string")

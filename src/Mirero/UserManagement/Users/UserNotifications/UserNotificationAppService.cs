@@ -108,8 +108,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
         /// <returns></returns>
         private async Task<string> CreateVerifyCodeAsync()
         {
-            var Code = RandomNumberGenerator.GetInt32(100000, 999999).ToString();
-            return Code;
+            return RandomNumberGenerator.GetInt32(100000, 999999).ToString();
         }
 
         /// <summary>
@@ -198,7 +197,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
                 await smtpClient.SendMailAsync(mailMsg);
                 sent = true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 sent = false;
 
@@ -223,7 +222,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
                 ContentType = ContentType.pwdVerifyCode,
                 TransmissionType = input.TransmissionType
             });
-            if (await SentMailAsync(input.EmailAddress, Code.ToString(), "示例平台邮箱验证码"))
+            if (await SentMailAsync(input.EmailAddress, Code, "示例平台邮箱验证码"))
             {
                 return new { success = true, message = "" };
             }
@@ -244,7 +243,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
             var laterLog = _repository.GetAllList(o => o.UserId == user.Id
             && o.TenantId == (int)user.TenantId
             && o.ContentType == ContentType.pwdVerifyCode
-            && o.TransmissionType == (TransmissionType)input.TransmissionType
+            && o.TransmissionType == input.TransmissionType
             && o.State == CodeStatus.unverified).ToList();
             laterLog.Reverse();
             var entity = laterLog.FirstOrDefault();
@@ -292,7 +291,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
                                                 && o.TenantId == user.TenantId.GetValueOrDefault()
                                                 && o.ContentType == ContentType.pwdVerifyCode
                                                 && o.State != CodeStatus.been_used
-                                                && o.TransmissionType == (TransmissionType)input.TransmissionType
+                                                && o.TransmissionType == input.TransmissionType
                                                 && o.Content == input.Code);
             var logging = list?.OrderByDescending(u => u.CreationTime)
                 .FirstOrDefault();
@@ -411,7 +410,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
                                         && o.TenantId == (int)user.TenantId
                                         && o.ContentType == ContentType.pwdVerifyCode
                                         && o.State == CodeStatus.unverified
-                                        && o.TransmissionType == (TransmissionType)input.TransmissionType
+                                        && o.TransmissionType == input.TransmissionType
                                         && o.CreationTime > startTime
                                      && o.CreationTime < endTime).ToList();
             laterLog.Reverse();
@@ -438,7 +437,7 @@ namespace Mirero.UserManagement.Users.UserNotifications
             request.AddQueryParameters("SignName", "示例平台");
             request.AddQueryParameters("TemplateCode", "<SMS_TEMPLATE_CODE>");
             request.AddQueryParameters("PhoneNumbers", input.Phone);
-            request.AddQueryParameters("TemplateParam", "{\"code\":\"" + Code.ToString() + "\"}");
+            request.AddQueryParameters("TemplateParam", "{\"code\":\"" + Code + "\"}");
             try
             {
                 response = client.GetCommonResponse(request);
