@@ -37,7 +37,7 @@ namespace Framework.BillFiles
         /// <returns></returns>
         [DisableAuditing]
         [HttpPost("OssProxyClient")]
-        public virtual async Task PostObjectAsync([FromForm] Mirero.Framework.BillFiles.Dto.ProxyPostObjectDto input)
+        public virtual async Task PostObjectAsync([FromForm] ProxyPostObjectDto input)
         {            
             // A missing or zero-length file is rejected before any stream is opened. This check
             // sits outside the try, so its field-tagged error is not re-wrapped.

@@ -107,7 +107,7 @@ namespace Mirero.Framework
             return await _billRelationForest.GetBillLinkPrevAsync(billId, billName);
         }
 
-        public virtual async Task<List<global::Saas.BillsForest.Share.FlowLinkTarget>> GetBillAboutTargetAsync(string billId, string billName)
+        public virtual async Task<List<FlowLinkTarget>> GetBillAboutTargetAsync(string billId, string billName)
         {
             return await _billRelationForest.GetBillAboutTargetAsync(billId, billName);
         }

@@ -64,7 +64,7 @@ namespace Saas.Roles
                 return null;
             }
             var roles = await _userManager.GetRolesAsync(user);
-            var grantedPermissions = new List<Abp.Authorization.Permission>();
+            var grantedPermissions = new List<Permission>();
 
             // A user named "admin" gets every defined permission. Role grants are not consulted
             // for that user.
@@ -111,7 +111,7 @@ namespace Saas.Roles
         /// Children are found by matching the parent's Name across allPermissions. A null Children
         /// collection ends the walk.
         /// </summary>
-        private void AddPermission(Abp.Authorization.Permission permission, IReadOnlyList<Abp.Authorization.Permission> allPermissions, List<FlatPermissionWithLevelDto> result, int level)
+        private void AddPermission(Permission permission, IReadOnlyList<Permission> allPermissions, List<FlatPermissionWithLevelDto> result, int level)
         {
             var flatPermission = ObjectMapper.Map<FlatPermissionWithLevelDto>(permission);
             flatPermission.Level = level;

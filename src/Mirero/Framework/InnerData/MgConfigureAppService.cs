@@ -27,7 +27,7 @@ namespace Mirero.Framework.InnerData
 
         public MgConfigureAppService(
             IMgConfigureManager mgConfigureManager,
-            Mirero.Framework.InnerData.Repositories.IMgConfDapperRepository dapperRepository)
+            IMgConfDapperRepository dapperRepository)
         {
             this._mgConfigureManager = mgConfigureManager;
             this._dapperRepository = dapperRepository;
@@ -40,7 +40,7 @@ namespace Mirero.Framework.InnerData
         }
 
 
-        protected virtual async Task<PagedResultDto<WeltenexConfigureDto>> GetAllPagedAsync(PagedSortingResultRequestDto input, Expression<Func<Mirero.SaasCore.ProcessConfs.WeltenexConfigureEntity, bool>> predicate = null)
+        protected virtual async Task<PagedResultDto<WeltenexConfigureDto>> GetAllPagedAsync(PagedSortingResultRequestDto input, Expression<Func<WeltenexConfigureEntity, bool>> predicate = null)
         {
             int count = await _dapperRepository.CountAsync(predicate);
             var query = await this._dapperRepository.GetAllPagedAsync(predicate, input.PageNumber, input.ItemsPerPage, input.SortingProperty, input.Ascending);

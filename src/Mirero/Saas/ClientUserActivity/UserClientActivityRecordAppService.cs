@@ -168,7 +168,7 @@ namespace Mirero.Saas.ClientUserActivity
         }
 
 
-        protected virtual async Task<PagedResultDto<UserClientActivityRecordDto>> GetAllPagedAsync(global::Saas.Application.Services.Dto.PagedSortingResultRequestDto input, System.Linq.Expressions.Expression<Func<UserClientActivityRecord, bool>> predicate = null)
+        protected virtual async Task<PagedResultDto<UserClientActivityRecordDto>> GetAllPagedAsync(global::Saas.Application.Services.Dto.PagedSortingResultRequestDto input, Expression<Func<UserClientActivityRecord, bool>> predicate = null)
         {
             using (UnitOfWorkManager.Current.SetTenantId(AbpSession.TenantId))
             {
@@ -186,9 +186,9 @@ namespace Mirero.Saas.ClientUserActivity
             }
         }
 
-        protected virtual System.Collections.Generic.List<UserClientActivityRecordDto> MapToEntityDtos(System.Collections.Generic.List<UserClientActivityRecord> entities)
+        protected virtual List<UserClientActivityRecordDto> MapToEntityDtos(List<UserClientActivityRecord> entities)
         {
-            return ObjectMapper.Map<System.Collections.Generic.List<UserClientActivityRecordDto>>(entities);
+            return ObjectMapper.Map<List<UserClientActivityRecordDto>>(entities);
         }
         #endregion
     }

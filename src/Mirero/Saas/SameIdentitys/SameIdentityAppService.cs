@@ -29,16 +29,16 @@ namespace Mirero.Saas.SameIdentitys
         protected readonly IUnitOfWorkManager _unitOfWorkManager;
         protected readonly IRepository<User, long> _userRepository; 
         protected readonly IWeltenexSameIdentityManagerment _weltenexSameIdentityManagerment;
-        protected readonly Mirero.Saas.MultiTenancy.IMgTenantCache _tenantCache;
+        protected readonly IMgTenantCache _tenantCache;
         protected readonly AbpLoginResultTypeHelper AbpLoginResultTypeHelper;
-        protected readonly Mirero.Saas.Authorization.Users.UserManager _userManager;
+        protected readonly UserManager _userManager;
         private readonly LogInManager _logInManager;
         public SameIdentityAppService(
-            Mirero.Saas.SameIdentitys.Management.IWeltenexSameIdentityManagerment weltenexSameIdentityManagerment,
-            Mirero.Saas.MultiTenancy.IMgTenantCache tenantCache,
+            IWeltenexSameIdentityManagerment weltenexSameIdentityManagerment,
+            IMgTenantCache tenantCache,
             AbpLoginResultTypeHelper abpLoginResultTypeHelper,
             LogInManager logInManager,
-            Mirero.Saas.Authorization.Users.UserManager userManager,
+            UserManager userManager,
             IWXAuthService iWXAuthService,
             IRepository<User, long> userRepository,
             IUnitOfWorkManager unitOfWorkManager
@@ -139,7 +139,7 @@ namespace Mirero.Saas.SameIdentitys
                     }
 
                     // Returns every linked account, not only the one just added.
-                    return ObjectMapper.Map<List<Saas.SameIdentitys.Dto.WeltenexSameIdentityAccountDto>>(sameIdentity.IdentityAccontEntities);
+                    return ObjectMapper.Map<List<WeltenexSameIdentityAccountDto>>(sameIdentity.IdentityAccontEntities);
                 case AbpLoginResultType.InvalidUserNameOrEmailAddress:
                     // A bad user name and a bad password give the same message, so the reply does
                     // not show which one was wrong.

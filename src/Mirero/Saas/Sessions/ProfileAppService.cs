@@ -203,7 +203,7 @@ namespace Mirero.Saas.Sessions
         {
             if (id <= 0)
             {
-                throw new Abp.UI.UserFriendlyException("微信ticket不存在id:" + id);
+                throw new UserFriendlyException("微信ticket不存在id:" + id);
             }
             try
             {
